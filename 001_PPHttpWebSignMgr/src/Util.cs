@@ -1,0 +1,87 @@
+using System;
+using System.Reflection;
+using System.Windows;
+
+namespace PPHttpWebSignMgr
+{
+    /// <summary>
+    /// Holds logical/physical ratios for the primary screen, set only by GetDpiSetting and read as
+    /// process-wide statics.
+    /// </summary>
+    public static class Util
+    {
+        public static double dpiXRatio = 1.0;
+        public static double dpiYRatio = 1.0;
+
+        public static double GetDpiXRatio()
+        {
+            return dpiXRatio;
+        }
+
+        public static double GetDpiYRatio()
+        {
+            return dpiYRatio;
+        }
+
+        public static void GetDpiSetting(Window wnd)
+        {
+            var osVersionInfo = System.Environment.OSVersion;
+            // Scaling applies only when the OS reports 10.0; elsewhere both ratios stay 1.0.
+            bool isWin10AndLater = ((osVersionInfo.Version.Major == 10) && (osVersionInfo.Version.Minor == 0));
+
+            dpiXRatio = 1.0;
+            dpiYRatio = 1.0;
+
+            double logicalScreenWidth = SystemParameters.PrimaryScreenWidth;
+            double physicalScreenWidth = GetPrimaryScreenPhysicalWidth();
+
+            double logicalScreenHeight = SystemParameters.PrimaryScreenHeight;
+            double physicalScreenHeight = GetPrimaryScreenPhysicalHeight();
+
+            if (isWin10AndLater)
+            {
+                // For example, a 2560-pixel screen at 150% reports a logical width of 1706.67,
+                // giving a ratio of about 0.667.
+                dpiXRatio = logicalScreenWidth / physicalScreenWidth;
+                dpiYRatio = logicalScreenHeight / physicalScreenHeight;
+            }
+        }
+
+        public static int GetPrimaryScreenPhysicalWidth()
+        {
+            int nRet = 0;
+            int HORZRES = 8;
+
+            // Uses non-public WPF helpers by reflection, so it depends on those private members
+            // existing.
+            var type = Type.GetType("System.Windows.SystemParameters, PresentationFramework");
+            var CreateDC = type.GetMethod("CreateDC", BindingFlags.Static | BindingFlags.NonPublic);
+            var hdc = (IntPtr)CreateDC.Invoke(null, new object[] { "DISPLAY" });
+
+            var GetDeviceCaps = type.GetMethod("GetDeviceCaps", BindingFlags.Static | BindingFlags.NonPublic);
+            int HORZRES_value = (int)GetDeviceCaps.Invoke(null, new object[] { hdc, HORZRES });
+
+            nRet = HORZRES_value;
+            return nRet;
+        }
+
+        public static int GetPrimaryScreenPhysicalHeight()
+        {
+            int nRet = 0;
+
+            // The physical width comes from HORZRES and the height from DESKTOPVERTRES, two
+            // different measures.
+            int DESKTOPVERTRES = 117;
+
+            var type = Type.GetType("System.Windows.SystemParameters, PresentationFramework");
+            var CreateDC = type.GetMethod("CreateDC", BindingFlags.Static | BindingFlags.NonPublic);
+            var hdc = (IntPtr)CreateDC.Invoke(null, new object[] { "DISPLAY" });
+
+            var GetDeviceCaps = type.GetMethod("GetDeviceCaps", BindingFlags.Static | BindingFlags.NonPublic);
+            int VERTRES_value = (int)GetDeviceCaps.Invoke(null, new object[] { hdc, DESKTOPVERTRES });
+
+            nRet = VERTRES_value;
+            return nRet;
+        }
+    }
+}

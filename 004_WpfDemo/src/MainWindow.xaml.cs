@@ -1,0 +1,491 @@
+using PdfSign;
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using Path = System.IO.Path;
+
+namespace WpfDemo
+{
+  public class MainWindow : Window, IComponentConnector
+  {
+    private const string CLOSE_MESSAGE = "PPLD1000_Uninstall";
+    private uint closeMsg;
+    private HwndSource hwndSource;
+    private IntPtr myHandle;
+    private PdfSignClient signClient;
+    private Guid sessionId;
+    private List<string> imageFile;
+    private List<string> imageData;
+    internal Grid fileGrid;
+    internal TextBox tbSourceFile;
+    internal TextBox tbTargetFile;
+    internal TextBox tbSessionId;
+    internal Button btnBrowseSource;
+    internal Button btnBrowseTarget;
+    internal Button btnNewSession;
+    internal Grid colorGrid;
+    internal Button btnStrokeColor;
+    internal Grid strokeColorGrid;
+    internal Slider strokeSlider;
+    internal Label lbDefaultColor;
+    internal StackPanel colorPanel;
+    internal Button btnAddColor;
+    internal Button btnClearColor;
+    internal Button btnLD1000;
+    internal Button btnVersion;
+    internal Button btnSerial;
+    internal Button btnSetLogo;
+    internal Button btnViewImage;
+    internal Button btnLD1000F;
+    internal Button btnSign;
+    internal Button btnAbort;
+    internal Button btnView;
+    internal Button btnViewBase64;
+    internal TextBlock tbStatus;
+    internal ProgressBar progress;
+    private bool _contentLoaded;
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    public static extern uint RegisterWindowMessage(string msgName);
+
+    public MainWindow()
+    {
+      this.InitializeComponent();
+      this.SourceInitialized += new EventHandler(this.MainWindow_SourceInitialized);
+      this.Closing += new CancelEventHandler(this.MainWindow_Closing);
+    }
+
+    private void MainWindow_SourceInitialized(object sender, EventArgs e)
+    {
+      this.myHandle = new WindowInteropHelper((Window) this).EnsureHandle();
+      this.hwndSource = HwndSource.FromHwnd(this.myHandle);
+      if (this.hwndSource != null)
+        this.hwndSource.AddHook(new HwndSourceHook(this.WndProc));
+      this.closeMsg = MainWindow.RegisterWindowMessage(CLOSE_MESSAGE);
+      this.tbSessionId.Text = this.sessionId.ToString();
+    }
+
+    private void MainWindow_Closing(object sender, CancelEventArgs e)
+    {
+      this.hwndSource.RemoveHook(new HwndSourceHook(this.WndProc));
+      if (this.signClient == null)
+        return;
+      this.signClient.SignEnd -= new EventHandler<SignEndArgs>(this.SignClient_SignEnd);
+      this.signClient.PPLD1000_UnInitial();
+    }
+
+    private void SignClient_SignEnd(object sender, SignEndArgs e)
+    {
+      this.imageFile = e.ImageFile;
+      this.imageData = e.ImageData;
+      this.tbStatus.Text = "Sign ended. Result=" + e.ErrorCode.ToString() + "\nSession id: " + e.SessionId.ToString();
+      if (e.ErrorCode == ErrorCode.OK)
+      {
+        this.tbStatus.Text += "\nNew file is saved.";
+        this.btnView.IsEnabled = true;
+      }
+      else if (e.ErrorCode == ErrorCode.CANCEL)
+        this.tbStatus.Text += "\nFile not saved.";
+      this.btnAbort.IsEnabled = false;
+      this.btnSign.IsEnabled = true;
+      this.btnBrowseSource.IsEnabled = true;
+      this.btnNewSession.IsEnabled = true;
+    }
+
+    private void BtnBrowseSource_OnClick(object sender, RoutedEventArgs e)
+    {
+      using (System.Windows.Forms.OpenFileDialog fileDialog = new System.Windows.Forms.OpenFileDialog())
+      {
+        fileDialog.Filter = "PDF Files (*pdf)|*pdf";
+        fileDialog.Title = "Open PDF file...";
+        if (fileDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+          return;
+        this.imageFile = (List<string>) null;
+        this.imageData = (List<string>) null;
+        this.tbSourceFile.Text = fileDialog.FileName;
+        try
+        {
+          string withoutExtension = Path.GetFileNameWithoutExtension(fileDialog.FileName);
+          string directoryName = Path.GetDirectoryName(fileDialog.FileName);
+          string str = withoutExtension + "-signed.pdf";
+          this.tbTargetFile.Text = Path.Combine(directoryName, str);
+          this.btnBrowseTarget.IsEnabled = true;
+          this.btnNewSession.IsEnabled = true;
+          this.btnSign.IsEnabled = true;
+          this.btnView.IsEnabled = false;
+          this.tbStatus.Text = "Please click [Sign] button to start";
+        }
+        catch (Exception ex)
+        {
+          string str = "Invalid PDF file:\n" + fileDialog.FileName + "\n" + ex.Message;
+          int num = (int) MessageBox.Show((Window) this, str, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+        }
+      }
+    }
+
+    private void BtnBrowseTarget_OnClick(object sender, RoutedEventArgs e)
+    {
+      using (System.Windows.Forms.SaveFileDialog fileDialog = new System.Windows.Forms.SaveFileDialog())
+      {
+        fileDialog.FileName = this.tbTargetFile.Text;
+        fileDialog.Filter = "PDF Files (*pdf)|*pdf";
+        fileDialog.Title = "Save new PDF file...";
+        if (fileDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+          return;
+        if (string.Equals(this.tbSourceFile.Text, fileDialog.FileName, StringComparison.OrdinalIgnoreCase))
+        {
+          int num = (int) MessageBox.Show((Window) this, "You cannot save to the same PDF file.", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+        }
+        else
+          this.tbTargetFile.Text = fileDialog.FileName;
+      }
+    }
+
+    private void BtnNewSession_OnClick(object sender, RoutedEventArgs e)
+    {
+      this.sessionId = Guid.NewGuid();
+      this.tbSessionId.Text = this.sessionId.ToString();
+    }
+
+    private void BtnSign_OnClick(object sender, RoutedEventArgs e)
+    {
+      List<System.Drawing.Color> intArrayColors = new List<System.Drawing.Color>();
+      foreach (UIElement child in this.colorPanel.Children)
+      {
+        if (child is Rectangle rectangle && rectangle.Fill is SolidColorBrush fill)
+          intArrayColors.Add(System.Drawing.Color.FromArgb((int) fill.Color.A, (int) fill.Color.R, (int) fill.Color.G, (int) fill.Color.B));
+      }
+      System.Drawing.Color color = System.Drawing.Color.Black;
+      if (this.strokeColorGrid.Background is SolidColorBrush background)
+        color = System.Drawing.Color.FromArgb((int) background.Color.A, (int) background.Color.R, (int) background.Color.G, (int) background.Color.B);
+      ErrorCode errorCode = this.signClient.PPLD1000_StartSign(new SignParam()
+      {
+        InputFile = this.tbSourceFile.Text,
+        OutputFile = this.tbTargetFile.Text,
+        Password = (string) null,
+        StrokeThickness = (int) this.strokeSlider.Value,
+        StrokeColor = color,
+        FingerprintColors = intArrayColors,
+        SessionId = this.sessionId
+      });
+      this.tbStatus.Text = "PPLD1000StartSign: " + errorCode.ToString();
+      if (errorCode != ErrorCode.OK)
+        return;
+      this.tbStatus.Text += "\nPlease start signing. \nClick [❌Close] on Sign Pad to finish signing. \nClick [Abort] to cancel.";
+      this.btnSign.IsEnabled = false;
+      this.btnView.IsEnabled = false;
+      this.btnBrowseSource.IsEnabled = false;
+      this.btnBrowseTarget.IsEnabled = false;
+      this.btnNewSession.IsEnabled = false;
+      this.btnAbort.IsEnabled = true;
+    }
+
+    private void BtnView_OnClick(object sender, RoutedEventArgs e)
+    {
+      if (File.Exists(this.tbTargetFile.Text))
+      {
+        try
+        {
+          Process.Start(this.tbTargetFile.Text);
+        }
+        catch (Exception ex)
+        {
+          int num1 = (int) MessageBox.Show((Window) this, ex.ToString(), "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+        }
+      }
+      else
+      {
+        string str = "Invalid target PDF file:\n" + this.tbTargetFile.Text;
+        int num2 = (int) MessageBox.Show((Window) this, str, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+      }
+    }
+
+    private void BtnViewImage_OnClick(object sender, RoutedEventArgs e)
+    {
+      if (this.imageFile == null || this.imageFile.Count == 0)
+      {
+        int num = (int) MessageBox.Show((Window) this, "No image file to view.", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+      }
+      else
+      {
+        try
+        {
+          Process.Start(Path.GetDirectoryName(this.imageFile[0]));
+        }
+        catch (Exception ex)
+        {
+          int num = (int) MessageBox.Show((Window) this, ex.ToString(), "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+        }
+      }
+    }
+
+    private void BtnViewBase64_OnClick(object sender, RoutedEventArgs e)
+    {
+      if (this.imageData == null || this.imageData.Count == 0)
+      {
+        int num = (int) MessageBox.Show((Window) this, "No image base64 to view.", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+      }
+      else
+      {
+        new ImageBase64Window(this.imageData)
+        {
+          Owner = (Window) this
+        }.ShowDialog();
+      }
+    }
+
+    private void BtnAbort_OnClick(object sender, RoutedEventArgs e)
+    {
+      this.signClient.PPLD1000_Abort();
+      this.btnAbort.IsEnabled = false;
+      this.btnSign.IsEnabled = true;
+      this.btnBrowseSource.IsEnabled = true;
+      this.btnNewSession.IsEnabled = true;
+    }
+
+    private void BtnSetLogo_OnClick(object sender, RoutedEventArgs e)
+    {
+      using (System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog())
+      {
+        openFileDialog.Title = "Select an Image";
+        openFileDialog.Filter = "Bitmap Image (.bmp)|*.bmp|Gif Image (.gif)|*.gif|JPEG Image (.jpg)|*.jpg|Png Image (.png)|*.png|Tiff Image (.tiff)|*.tiff";
+        if (openFileDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+          return;
+        this.tbStatus.Text = "PPLD1000ShowLogoImage: " + this.signClient.PPLD1000_SetLogoImage(openFileDialog.FileName).ToString();
+      }
+    }
+
+    private void BtnVersion_OnClick(object sender, RoutedEventArgs e)
+    {
+      string version = this.signClient.PPLD1000_GetVersion();
+      this.tbStatus.Text = "PPLD1000GetVersion: " + version;
+    }
+
+    private void BtnSerial_OnClick(object sender, RoutedEventArgs e)
+    {
+      string serial = this.signClient.PPLD1000_GetSerial();
+      this.tbStatus.Text = "PPLD1000GetSerial: " + serial;
+    }
+
+    private void BtnAddColor_OnClick(object sender, RoutedEventArgs e)
+    {
+      if (this.colorPanel.Children.Count > 10)
+        return;
+      System.Windows.Forms.ColorDialog colorDialog = new System.Windows.Forms.ColorDialog();
+      if (colorDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+        this.colorPanel.Children.Add((UIElement) new Rectangle()
+        {
+          Width = 28.0,
+          Height = 28.0,
+          Margin = new Thickness(1.0, 0.0, 1.0, 0.0),
+          Fill = (Brush) new SolidColorBrush(System.Windows.Media.Color.FromArgb(colorDialog.Color.A, colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B))
+        });
+      this.lbDefaultColor.Visibility = Visibility.Hidden;
+      if (this.colorPanel.Children.Count < 10)
+        return;
+      this.btnAddColor.IsEnabled = false;
+    }
+
+    private void BtnClearColor_OnClick(object sender, RoutedEventArgs e)
+    {
+      this.colorPanel.Children.Clear();
+      this.lbDefaultColor.Visibility = Visibility.Visible;
+      this.btnAddColor.IsEnabled = true;
+    }
+
+    private void BtnStrokeColor_OnClick(object sender, RoutedEventArgs e)
+    {
+      System.Windows.Forms.ColorDialog colorDialog = new System.Windows.Forms.ColorDialog();
+      if (colorDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+        return;
+      this.strokeColorGrid.Background = (Brush) new SolidColorBrush(System.Windows.Media.Color.FromArgb(colorDialog.Color.A, colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B));
+    }
+
+    private async void BtnLD1000_OnClick(object sender, RoutedEventArgs e)
+    {
+      await this.Init(DeviceType.LD1000);
+    }
+
+    private async void BtnLD1000F_OnClick(object sender, RoutedEventArgs e)
+    {
+      await this.Init(DeviceType.LD1000F);
+    }
+
+    private async Task Init(DeviceType type)
+    {
+      try
+      {
+        this.btnLD1000F.IsEnabled = this.btnLD1000.IsEnabled = false;
+        this.progress.Visibility = Visibility.Visible;
+        this.signClient = new PdfSignClient();
+        string logoFilePath = Path.Combine(AppDomain.CurrentDomain.RelativeSearchPath ?? AppDomain.CurrentDomain.BaseDirectory, "logo file.jpg");
+        ErrorCode errorCode = await this.signClient.PPLD1000_InitialAsync(type, logoFilePath);
+        this.progress.Visibility = Visibility.Hidden;
+        this.tbStatus.Text = string.Format("PPLD1000Initial {0}: {1}", (object) type, (object) errorCode);
+        if (errorCode == ErrorCode.OK)
+        {
+          this.signClient.SignEnd += new EventHandler<SignEndArgs>(this.SignClient_SignEnd);
+          this.tbStatus.Text += "\nPlease select a PDF file.";
+          this.btnBrowseSource.IsEnabled = true;
+          this.btnVersion.IsEnabled = this.btnSerial.IsEnabled = this.btnSetLogo.IsEnabled = true;
+          if (type == DeviceType.LD1000F)
+            this.btnClearColor.IsEnabled = this.btnAddColor.IsEnabled = true;
+        }
+        else
+        {
+          this.btnLD1000F.IsEnabled = this.btnLD1000.IsEnabled = true;
+          this.signClient = (PdfSignClient) null;
+          if (errorCode == ErrorCode.LICENSE)
+            this.tbStatus.Text += "\nThe trial SDK has expired, please contact SollaNo.";
+        }
+      }
+      catch (Exception ex)
+      {
+        this.tbStatus.Text = "Initial error: " + ex?.ToString();
+      }
+    }
+
+    private IntPtr WndProc(
+      IntPtr hWindow,
+      int msg,
+      IntPtr wParam,
+      IntPtr lParam,
+      ref bool handled)
+    {
+      if ((long) msg == (long) this.closeMsg)
+        this.Close();
+      return IntPtr.Zero;
+    }
+
+    [DebuggerNonUserCode]
+    [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+    public void InitializeComponent()
+    {
+      if (this._contentLoaded)
+        return;
+      this._contentLoaded = true;
+      Application.LoadComponent((object) this, new Uri("/WpfDemo;component/mainwindow.xaml", UriKind.Relative));
+    }
+
+    [DebuggerNonUserCode]
+    [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+    [EditorBrowsable(EditorBrowsableState.Never)]
+    void IComponentConnector.Connect(int connectionId, object target)
+    {
+      switch (connectionId)
+      {
+        case 1:
+          this.fileGrid = (Grid) target;
+          break;
+        case 2:
+          this.tbSourceFile = (TextBox) target;
+          break;
+        case 3:
+          this.tbTargetFile = (TextBox) target;
+          break;
+        case 4:
+          this.tbSessionId = (TextBox) target;
+          break;
+        case 5:
+          this.btnBrowseSource = (Button) target;
+          this.btnBrowseSource.Click += new RoutedEventHandler(this.BtnBrowseSource_OnClick);
+          break;
+        case 6:
+          this.btnBrowseTarget = (Button) target;
+          this.btnBrowseTarget.Click += new RoutedEventHandler(this.BtnBrowseTarget_OnClick);
+          break;
+        case 7:
+          this.btnNewSession = (Button) target;
+          this.btnNewSession.Click += new RoutedEventHandler(this.BtnNewSession_OnClick);
+          break;
+        case 8:
+          this.colorGrid = (Grid) target;
+          break;
+        case 9:
+          this.btnStrokeColor = (Button) target;
+          this.btnStrokeColor.Click += new RoutedEventHandler(this.BtnStrokeColor_OnClick);
+          break;
+        case 10:
+          this.strokeColorGrid = (Grid) target;
+          break;
+        case 11:
+          this.strokeSlider = (Slider) target;
+          break;
+        case 12:
+          this.lbDefaultColor = (Label) target;
+          break;
+        case 13:
+          this.colorPanel = (StackPanel) target;
+          break;
+        case 14:
+          this.btnAddColor = (Button) target;
+          this.btnAddColor.Click += new RoutedEventHandler(this.BtnAddColor_OnClick);
+          break;
+        case 15:
+          this.btnClearColor = (Button) target;
+          this.btnClearColor.Click += new RoutedEventHandler(this.BtnClearColor_OnClick);
+          break;
+        case 16:
+          this.btnLD1000 = (Button) target;
+          this.btnLD1000.Click += new RoutedEventHandler(this.BtnLD1000_OnClick);
+          break;
+        case 17:
+          this.btnVersion = (Button) target;
+          this.btnVersion.Click += new RoutedEventHandler(this.BtnVersion_OnClick);
+          break;
+        case 18:
+          this.btnSerial = (Button) target;
+          this.btnSerial.Click += new RoutedEventHandler(this.BtnSerial_OnClick);
+          break;
+        case 19:
+          this.btnSetLogo = (Button) target;
+          this.btnSetLogo.Click += new RoutedEventHandler(this.BtnSetLogo_OnClick);
+          break;
+        case 20:
+          this.btnViewImage = (Button) target;
+          this.btnViewImage.Click += new RoutedEventHandler(this.BtnViewImage_OnClick);
+          break;
+        case 21:
+          this.btnLD1000F = (Button) target;
+          this.btnLD1000F.Click += new RoutedEventHandler(this.BtnLD1000F_OnClick);
+          break;
+        case 22:
+          this.btnSign = (Button) target;
+          this.btnSign.Click += new RoutedEventHandler(this.BtnSign_OnClick);
+          break;
+        case 23:
+          this.btnAbort = (Button) target;
+          this.btnAbort.Click += new RoutedEventHandler(this.BtnAbort_OnClick);
+          break;
+        case 24:
+          this.btnView = (Button) target;
+          this.btnView.Click += new RoutedEventHandler(this.BtnView_OnClick);
+          break;
+        case 25:
+          this.btnViewBase64 = (Button) target;
+          this.btnViewBase64.Click += new RoutedEventHandler(this.BtnViewBase64_OnClick);
+          break;
+        case 26:
+          this.tbStatus = (TextBlock) target;
+          break;
+        case 27:
+          this.progress = (ProgressBar) target;
+          break;
+        default:
+          this._contentLoaded = true;
+          break;
+      }
+    }
+  }
+}
