@@ -24,7 +24,6 @@ using System.IO;
 using System.Threading.Tasks;
 using PDF_View_2.LD1000F;
 using PdfiumViewer;
-using PDF_View_2.Dot_Grid;
 using Keys = System.Windows.Forms.Keys;
 using Screen = System.Windows.Forms.Screen;
 namespace PDF_View_2
@@ -178,6 +177,7 @@ namespace PDF_View_2
             btnView.IsEnabled = false;
             btnBrowseSource.IsEnabled = btnBrowseTarget.IsEnabled = false;
             btnAbort.IsEnabled = true;
+            pdfWindow = new MainWindow(screenDeviceName, deviceInfo, new PdfSign.SignParam { InputFile = tbSourceFile.Text, OutputFile = tbTargetFile.Text, Password = password });
             pdfWindow.Owner = logoWindow;
             pdfWindow.Closed += PdfWindow_Closed;
             pdfWindow.Show();

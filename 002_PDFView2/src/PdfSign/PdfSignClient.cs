@@ -34,8 +34,8 @@ namespace PdfSign
 
         #region Fields
 
-        MainWindow pdfWindow = null;
-        LogoWindow logoWindow = null;
+        MainWindow pdfWindow;
+        LogoWindow logoWindow;
         DeviceInfo deviceInfo;
         string screenDeviceName;
 

@@ -4,9 +4,9 @@ using System.IO;
 using System.Reflection;
 using Microsoft.Win32;
 
-namespace TelraRix_WS_Server
+namespace PDF_View_2
 {
-    class Logger
+    public class Logger
     {
         private const string LOGPATH = @"\PenPower\PdfSdk\";                 //系統暫存日誌存寫目錄名稱
         private const string SUBKEY_PATH = @"SOFTWARE\SollaNo\PdfSdk";
@@ -203,5 +203,19 @@ namespace TelraRix_WS_Server
 
             return false;
         }
+    }
+
+    /// <summary>
+    /// A line is written when its level is at most the configured one (default LL_SUB_FUNC);
+    /// the settings window's trace log switch writes LL_TRACE_LOG or LL_SUB_FUNC.
+    /// </summary>
+    public enum LOG_LEVEL
+    {
+        LL_SERIOUS_ERROR = 1,
+        LL_ERROR = 3,
+        LL_MAIN_FUNC = 4,
+        LL_SUB_FUNC = 2,
+        LL_NORMAL_LOG = 5,
+        LL_TRACE_LOG = 6
     }
 }

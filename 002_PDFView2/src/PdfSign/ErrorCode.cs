@@ -1,0 +1,33 @@
+namespace PdfSign
+{
+    /// <summary>
+    /// Result of every SDK call and of a sign session (SignEndArgs).
+    /// </summary>
+    public enum ErrorCode
+    {
+        Success,
+        AlreadyInitialized,
+        DeviceUninitalized,
+        DllLoadFail,
+        DeviceNotFound,
+        DeviceOpenFail,
+        GetPackageError,
+        Busy,
+        FileNotFound,
+        FileOpenFail,
+        PdfNeedPassword,
+        SaveInvalidPath,
+        OutputFileConflict,
+        CloseNotSaved,
+        IOException,
+        InvalidOperation,
+        OtherError
+    }
+
+    public enum DeviceType
+    {
+        None,
+        LD1000,
+        LD1000F
+    }
+}
