@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using Newtonsoft.Json;
+using PDF_View_2;
 using PdfSign;
 using WebSocketSharp;
 using WebSocketSharp.Server;
+using Logger = PDF_View_2.Logger;
 
 namespace TelraRix_WS_Server
 {
@@ -70,13 +72,13 @@ namespace TelraRix_WS_Server
 
                     // 取得SDK版本
                     case Command.GetVersion:
-                        retParam.ErrorCode = ErrorCode.NoError.ToString();
+                        retParam.ErrorCode = ErrorCode.Success.ToString();
                         retParam.Data = GetVersion();
                         break;
 
                     // 由Camera辨識手寫序號後傳回
                     case Command.GetSerial:
-                        retParam.ErrorCode = ErrorCode.NoError.ToString();
+                        retParam.ErrorCode = ErrorCode.Success.ToString();
                         retParam.Data = GetSerial();
                         break;
 
@@ -94,7 +96,7 @@ namespace TelraRix_WS_Server
                         if (!File.Exists(startSignParam.InputFile))
                         {
                             WriteLog(LOG_LEVEL.LL_TRACE_LOG, "InputFile does not exis.");
-                            retParam.ErrorCode = ErrorCode.OpenFileFailed.ToString();
+                            retParam.ErrorCode = ErrorCode.FileOpenFail.ToString();
                         }
                         else if (!startSignParam.InputFile.EndsWith(".pdf", StringComparison.InvariantCultureIgnoreCase))
                         {

@@ -1,4 +1,5 @@
 using System;
+using PDF_View_2;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;

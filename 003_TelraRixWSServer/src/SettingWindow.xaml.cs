@@ -1,4 +1,5 @@
 using System;
+using PDF_View_2;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;

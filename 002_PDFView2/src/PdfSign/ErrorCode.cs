@@ -21,7 +21,11 @@ namespace PdfSign
         CloseNotSaved,
         IOException,
         InvalidOperation,
-        OtherError
+        OtherError,
+        // Sent by the WebSocket server (003) to its clients.
+        InvalidParameters,
+        InvalidFIle,
+        OutFileOpenFail
     }
 
     public enum DeviceType
