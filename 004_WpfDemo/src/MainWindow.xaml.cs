@@ -17,7 +17,7 @@ using Path = System.IO.Path;
 
 namespace WpfDemo
 {
-  public class MainWindow : Window, IComponentConnector
+  public partial class MainWindow : Window
   {
     private const string CLOSE_MESSAGE = "PPLD1000_Uninstall";
     private uint closeMsg;
@@ -27,34 +27,6 @@ namespace WpfDemo
     private Guid sessionId;
     private List<string> imageFile;
     private List<string> imageData;
-    internal Grid fileGrid;
-    internal TextBox tbSourceFile;
-    internal TextBox tbTargetFile;
-    internal TextBox tbSessionId;
-    internal Button btnBrowseSource;
-    internal Button btnBrowseTarget;
-    internal Button btnNewSession;
-    internal Grid colorGrid;
-    internal Button btnStrokeColor;
-    internal Grid strokeColorGrid;
-    internal Slider strokeSlider;
-    internal Label lbDefaultColor;
-    internal StackPanel colorPanel;
-    internal Button btnAddColor;
-    internal Button btnClearColor;
-    internal Button btnLD1000;
-    internal Button btnVersion;
-    internal Button btnSerial;
-    internal Button btnSetLogo;
-    internal Button btnViewImage;
-    internal Button btnLD1000F;
-    internal Button btnSign;
-    internal Button btnAbort;
-    internal Button btnView;
-    internal Button btnViewBase64;
-    internal TextBlock tbStatus;
-    internal ProgressBar progress;
-    private bool _contentLoaded;
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     public static extern uint RegisterWindowMessage(string msgName);
@@ -90,12 +62,12 @@ namespace WpfDemo
       this.imageFile = e.ImageFile;
       this.imageData = e.ImageData;
       this.tbStatus.Text = "Sign ended. Result=" + e.ErrorCode.ToString() + "\nSession id: " + e.SessionId.ToString();
-      if (e.ErrorCode == ErrorCode.OK)
+      if (e.ErrorCode == ErrorCode.Success)
       {
         this.tbStatus.Text += "\nNew file is saved.";
         this.btnView.IsEnabled = true;
       }
-      else if (e.ErrorCode == ErrorCode.CANCEL)
+      else if (e.ErrorCode == ErrorCode.CloseNotSaved)
         this.tbStatus.Text += "\nFile not saved.";
       this.btnAbort.IsEnabled = false;
       this.btnSign.IsEnabled = true;
@@ -180,7 +152,7 @@ namespace WpfDemo
         SessionId = this.sessionId
       });
       this.tbStatus.Text = "PPLD1000StartSign: " + errorCode.ToString();
-      if (errorCode != ErrorCode.OK)
+      if (errorCode != ErrorCode.Success)
         return;
       this.tbStatus.Text += "\nPlease start signing. \nClick [❌Close] on Sign Pad to finish signing. \nClick [Abort] to cancel.";
       this.btnSign.IsEnabled = false;
@@ -333,7 +305,7 @@ namespace WpfDemo
         ErrorCode errorCode = await this.signClient.PPLD1000_InitialAsync(type, logoFilePath);
         this.progress.Visibility = Visibility.Hidden;
         this.tbStatus.Text = string.Format("PPLD1000Initial {0}: {1}", (object) type, (object) errorCode);
-        if (errorCode == ErrorCode.OK)
+        if (errorCode == ErrorCode.Success)
         {
           this.signClient.SignEnd += new EventHandler<SignEndArgs>(this.SignClient_SignEnd);
           this.tbStatus.Text += "\nPlease select a PDF file.";
@@ -366,126 +338,6 @@ namespace WpfDemo
       if ((long) msg == (long) this.closeMsg)
         this.Close();
       return IntPtr.Zero;
-    }
-
-    [DebuggerNonUserCode]
-    [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-    public void InitializeComponent()
-    {
-      if (this._contentLoaded)
-        return;
-      this._contentLoaded = true;
-      Application.LoadComponent((object) this, new Uri("/WpfDemo;component/mainwindow.xaml", UriKind.Relative));
-    }
-
-    [DebuggerNonUserCode]
-    [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-    [EditorBrowsable(EditorBrowsableState.Never)]
-    void IComponentConnector.Connect(int connectionId, object target)
-    {
-      switch (connectionId)
-      {
-        case 1:
-          this.fileGrid = (Grid) target;
-          break;
-        case 2:
-          this.tbSourceFile = (TextBox) target;
-          break;
-        case 3:
-          this.tbTargetFile = (TextBox) target;
-          break;
-        case 4:
-          this.tbSessionId = (TextBox) target;
-          break;
-        case 5:
-          this.btnBrowseSource = (Button) target;
-          this.btnBrowseSource.Click += new RoutedEventHandler(this.BtnBrowseSource_OnClick);
-          break;
-        case 6:
-          this.btnBrowseTarget = (Button) target;
-          this.btnBrowseTarget.Click += new RoutedEventHandler(this.BtnBrowseTarget_OnClick);
-          break;
-        case 7:
-          this.btnNewSession = (Button) target;
-          this.btnNewSession.Click += new RoutedEventHandler(this.BtnNewSession_OnClick);
-          break;
-        case 8:
-          this.colorGrid = (Grid) target;
-          break;
-        case 9:
-          this.btnStrokeColor = (Button) target;
-          this.btnStrokeColor.Click += new RoutedEventHandler(this.BtnStrokeColor_OnClick);
-          break;
-        case 10:
-          this.strokeColorGrid = (Grid) target;
-          break;
-        case 11:
-          this.strokeSlider = (Slider) target;
-          break;
-        case 12:
-          this.lbDefaultColor = (Label) target;
-          break;
-        case 13:
-          this.colorPanel = (StackPanel) target;
-          break;
-        case 14:
-          this.btnAddColor = (Button) target;
-          this.btnAddColor.Click += new RoutedEventHandler(this.BtnAddColor_OnClick);
-          break;
-        case 15:
-          this.btnClearColor = (Button) target;
-          this.btnClearColor.Click += new RoutedEventHandler(this.BtnClearColor_OnClick);
-          break;
-        case 16:
-          this.btnLD1000 = (Button) target;
-          this.btnLD1000.Click += new RoutedEventHandler(this.BtnLD1000_OnClick);
-          break;
-        case 17:
-          this.btnVersion = (Button) target;
-          this.btnVersion.Click += new RoutedEventHandler(this.BtnVersion_OnClick);
-          break;
-        case 18:
-          this.btnSerial = (Button) target;
-          this.btnSerial.Click += new RoutedEventHandler(this.BtnSerial_OnClick);
-          break;
-        case 19:
-          this.btnSetLogo = (Button) target;
-          this.btnSetLogo.Click += new RoutedEventHandler(this.BtnSetLogo_OnClick);
-          break;
-        case 20:
-          this.btnViewImage = (Button) target;
-          this.btnViewImage.Click += new RoutedEventHandler(this.BtnViewImage_OnClick);
-          break;
-        case 21:
-          this.btnLD1000F = (Button) target;
-          this.btnLD1000F.Click += new RoutedEventHandler(this.BtnLD1000F_OnClick);
-          break;
-        case 22:
-          this.btnSign = (Button) target;
-          this.btnSign.Click += new RoutedEventHandler(this.BtnSign_OnClick);
-          break;
-        case 23:
-          this.btnAbort = (Button) target;
-          this.btnAbort.Click += new RoutedEventHandler(this.BtnAbort_OnClick);
-          break;
-        case 24:
-          this.btnView = (Button) target;
-          this.btnView.Click += new RoutedEventHandler(this.BtnView_OnClick);
-          break;
-        case 25:
-          this.btnViewBase64 = (Button) target;
-          this.btnViewBase64.Click += new RoutedEventHandler(this.BtnViewBase64_OnClick);
-          break;
-        case 26:
-          this.tbStatus = (TextBlock) target;
-          break;
-        case 27:
-          this.progress = (ProgressBar) target;
-          break;
-        default:
-          this._contentLoaded = true;
-          break;
-      }
     }
   }
 }

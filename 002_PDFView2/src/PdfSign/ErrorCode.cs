@@ -25,7 +25,9 @@ namespace PdfSign
         // Sent by the WebSocket server (003) to its clients.
         InvalidParameters,
         InvalidFIle,
-        OutFileOpenFail
+        OutFileOpenFail,
+        // Named by the demo (004) for an expired trial SDK; nothing returns it.
+        LICENSE
     }
 
     public enum DeviceType
