@@ -6,7 +6,7 @@ namespace PDF_View_2.LD1000
 {
     /// <summary>
     /// Info ids of the pad driver's getDeviceInfo* exports (the DEVINFO_* values of 001's ImportDll);
-    /// the two axis ids are served by GetDeviceAxis from the left-top and right-bottom corners.
+    /// GetDeviceAxis serves the two axis ids from the pad's left-top and right-bottom corners.
     /// </summary>
     public enum GetDeviceInfoId
     {
@@ -46,6 +46,8 @@ namespace PDF_View_2.LD1000
     public static class LD1000Native
     {
         const string DLL_NAME = "easyPen.dll";
+        const int DEVINFO_AXIS_LEFT_TOP = 2;
+        const int DEVINFO_AXIS_RIGHT_BOTTOM = 3;
 
         [StructLayout(LayoutKind.Sequential)]
         struct tagAXIS
@@ -111,12 +113,12 @@ namespace PDF_View_2.LD1000
         /// </summary>
         public static int GetDeviceAxis(GetDeviceInfoId id, ref AXIS axis)
         {
-            int rtn = getDeviceInfoAXIS((int)GetDeviceInfoId.HW_GET_AXIS_X, out tagAXIS leftTop);
+            int rtn = getDeviceInfoAXIS(DEVINFO_AXIS_LEFT_TOP, out tagAXIS leftTop);
             if (rtn <= 0)
             {
                 return rtn;
             }
-            rtn = getDeviceInfoAXIS((int)GetDeviceInfoId.HW_GET_AXIS_Y, out tagAXIS rightBottom);
+            rtn = getDeviceInfoAXIS(DEVINFO_AXIS_RIGHT_BOTTOM, out tagAXIS rightBottom);
             axis.axMin = id == GetDeviceInfoId.HW_GET_AXIS_X ? leftTop.x : leftTop.y;
             axis.axMax = id == GetDeviceInfoId.HW_GET_AXIS_X ? rightBottom.x : rightBottom.y;
             return rtn;
