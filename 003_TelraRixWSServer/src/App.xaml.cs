@@ -43,7 +43,6 @@ namespace TelraRix_WS_Server
                 ContextMenuStrip = menu,
                 Visible = true
             };
-            trayIcon.DoubleClick += (s, args) => new SettingWindow().Show();
         }
 
         /// <summary>

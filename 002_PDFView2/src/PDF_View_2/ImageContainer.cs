@@ -20,7 +20,7 @@ namespace PDF_View_2
             Canvas = new Canvas { Width = pageWidth, Height = pageHeight };
         }
 
-        public Image Add(string imagePath, Rect place, MouseButtonEventHandler mouseDownHandler, MouseButtonEventHandler mouseUpHandler, MouseEventHandler mouseMoveHandler)
+        public void Add(string imagePath, Rect place, MouseButtonEventHandler mouseDownHandler, MouseButtonEventHandler mouseUpHandler, MouseEventHandler mouseMoveHandler)
         {
             var bitmap = new BitmapImage();
             bitmap.BeginInit();
@@ -36,7 +36,6 @@ namespace PDF_View_2
             image.MouseMove += mouseMoveHandler;
             Canvas.Children.Add(image);
             Images.Add(image);
-            return image;
         }
 
         public List<SignedImage> Export()

@@ -22,8 +22,7 @@ namespace PDF_View_2.LD1000
 
     public enum MouseFlag
     {
-        Off = 0,
-        On = 1
+        Off = 0
     }
 
     [StructLayout(LayoutKind.Sequential)]
