@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Windows;
 
 namespace PPHttpWebSignMgr
@@ -52,14 +51,9 @@ namespace PPHttpWebSignMgr
             int nRet = 0;
             int HORZRES = 8;
 
-            // Uses non-public WPF helpers by reflection, so it depends on those private members
-            // existing.
-            var type = Type.GetType("System.Windows.SystemParameters, PresentationFramework");
-            var CreateDC = type.GetMethod("CreateDC", BindingFlags.Static | BindingFlags.NonPublic);
-            var hdc = (IntPtr)CreateDC.Invoke(null, new object[] { "DISPLAY" });
+            var hdc = ImportDll.CreateDC("DISPLAY", null, null, IntPtr.Zero);
 
-            var GetDeviceCaps = type.GetMethod("GetDeviceCaps", BindingFlags.Static | BindingFlags.NonPublic);
-            int HORZRES_value = (int)GetDeviceCaps.Invoke(null, new object[] { hdc, HORZRES });
+            int HORZRES_value = ImportDll.GetDeviceCaps(hdc, HORZRES);
 
             nRet = HORZRES_value;
             return nRet;
@@ -73,12 +67,9 @@ namespace PPHttpWebSignMgr
             // different measures.
             int DESKTOPVERTRES = 117;
 
-            var type = Type.GetType("System.Windows.SystemParameters, PresentationFramework");
-            var CreateDC = type.GetMethod("CreateDC", BindingFlags.Static | BindingFlags.NonPublic);
-            var hdc = (IntPtr)CreateDC.Invoke(null, new object[] { "DISPLAY" });
+            var hdc = ImportDll.CreateDC("DISPLAY", null, null, IntPtr.Zero);
 
-            var GetDeviceCaps = type.GetMethod("GetDeviceCaps", BindingFlags.Static | BindingFlags.NonPublic);
-            int VERTRES_value = (int)GetDeviceCaps.Invoke(null, new object[] { hdc, DESKTOPVERTRES });
+            int VERTRES_value = ImportDll.GetDeviceCaps(hdc, DESKTOPVERTRES);
 
             nRet = VERTRES_value;
             return nRet;
