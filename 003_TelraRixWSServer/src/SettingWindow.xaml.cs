@@ -35,10 +35,10 @@ namespace TelraRix_WS_Server
         {
             if (int.TryParse(tbPort.Text, out var i))
             {
+                port = i;
                 if (i != Properties.Settings.Default.ListenPort)
                 {
                     lbPortChangeWarning.Visibility = Visibility.Visible;
-                    port = i;
                 }
                 else
                 {

@@ -100,7 +100,18 @@ namespace PPPdfMod
             }
             catch (PdfReaderException)
             {
-                return string.IsNullOrEmpty(job.PdfPassword) ? ERRID_PROTECTED_PDF_IS_NOT_SUPPORTED : ERRID_INVALID_PASSWORD;
+                if (string.IsNullOrEmpty(job.PdfPassword))
+                {
+                    return ERRID_PROTECTED_PDF_IS_NOT_SUPPORTED;
+                }
+                try
+                {
+                    pdf = CopyWithOpenPassword(job.SourcePdfFilePath, job.PdfPassword);
+                }
+                catch (PdfReaderException)
+                {
+                    return ERRID_INVALID_PASSWORD;
+                }
             }
 
             using (pdf)
@@ -124,6 +135,24 @@ namespace PPPdfMod
                 pdf.Save(job.TargetPdfFilePath);
             }
             return ERRID_NO_ERROR;
+        }
+
+        /// <summary>
+        /// Modify mode asks for the owner password; a PDF opened with its open password is
+        /// imported page by page instead, and the copy is protected by that same password.
+        /// </summary>
+        static PdfDocument CopyWithOpenPassword(string pdfPath, string password)
+        {
+            var copy = new PdfDocument();
+            using (PdfDocument source = PdfReader.Open(pdfPath, password, PdfDocumentOpenMode.Import))
+            {
+                foreach (PdfPage page in source.Pages)
+                {
+                    copy.AddPage(page);
+                }
+            }
+            copy.SecuritySettings.UserPassword = password;
+            return copy;
         }
     }
 }

@@ -51,7 +51,17 @@ namespace PDF_View_2.LD1000F
         /// </summary>
         public static bool CaptureImage(string bmpFilePath, uint timeoutMilliseconds)
         {
-            if (hDevice == IntPtr.Zero || ZAZNative.ZAZGetImage(hDevice, timeoutMilliseconds) != 0)
+            if (hDevice == IntPtr.Zero)
+            {
+                return false;
+            }
+            // A positive answer means no finger yet: ask again until the timeout has passed.
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            int result;
+            while ((result = ZAZNative.ZAZGetImage(hDevice, timeoutMilliseconds)) > 0 && watch.ElapsedMilliseconds < timeoutMilliseconds)
+            {
+            }
+            if (result != 0)
             {
                 return false;
             }
