@@ -160,8 +160,8 @@ namespace PDF_View_2
         }
 
         /// <summary>
-        /// Expects a JSON array of pages. Returns false when the file cannot be read or parsed, or
-        /// when it holds more pages than there are containers.
+        /// Expects a JSON array of pages. Returns false when the file cannot be read or parsed, holds
+        /// no array, or holds more pages than there are containers.
         /// </summary>
         public static bool Import(string jsonPath, List<ImageContainer> listToBeImported, MouseButtonEventHandler mouseDownHandler, MouseButtonEventHandler mouseUpHandler, MouseEventHandler mouseMoveHandler)
         {
@@ -178,7 +178,7 @@ namespace PDF_View_2
                 return false;
             }
 
-            if (listToBeImported.Count < document.Count)
+            if (document == null || listToBeImported.Count < document.Count)
                 return false;
 
             foreach(var page in document)

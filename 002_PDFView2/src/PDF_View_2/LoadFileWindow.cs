@@ -132,9 +132,9 @@ namespace PDF_View_2
 
                 if (dlg.ShowDialog() == Forms.DialogResult.OK)
                 {
-                    // Choosing the name already in the target box is rejected, and the target is
-                    // left unchanged.
-                    if (tbTargetFile.Text == dlg.FileName)
+                    // Choosing the source file is rejected, so the signed PDF cannot overwrite
+                    // it, and the target is left unchanged.
+                    if (tbSourceFile.Text == dlg.FileName)
                     {
                         MessageBox.Show(this, PDF_View_2.Properties.Resources.SaveExistingFileError, PDF_View_2.Properties.Resources.WinTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                         return;
@@ -651,10 +651,11 @@ namespace PDF_View_2
             // memory for the SetupDi call.
             IntPtr classNameUnmanagedString = Marshal.StringToHGlobalAuto("USB");
             Guid guidDontCare = Guid.Empty;
+            IntPtr hDevInfoSet = IntPtr.Zero;
 
             try
             {
-                IntPtr hDevInfoSet = Win32.SetupDiGetClassDevs(ref guidDontCare, classNameUnmanagedString, IntPtr.Zero, Win32.DIGCF_PRESENT|Win32.DIGCF_ALLCLASSES);
+                hDevInfoSet = Win32.SetupDiGetClassDevs(ref guidDontCare, classNameUnmanagedString, IntPtr.Zero, Win32.DIGCF_PRESENT|Win32.DIGCF_ALLCLASSES);
                 Win32.SP_DEVINFO_DATA devInfoElement = new Win32.SP_DEVINFO_DATA();
                 devInfoElement.cbSize = Marshal.SizeOf(devInfoElement);
 
@@ -681,6 +682,11 @@ namespace PDF_View_2
             catch(Exception ex)
             {
                 Logger.WriteLog("LoadWindow", LOG_LEVEL.LL_ERROR, "FindDevice() error: "+ex);
+            }
+            finally
+            {
+                Win32.SetupDiDestroyDeviceInfoList(hDevInfoSet);
+                Marshal.FreeHGlobal(classNameUnmanagedString);
             }
             return false;
         }

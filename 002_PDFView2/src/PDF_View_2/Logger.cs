@@ -179,7 +179,7 @@ namespace PDF_View_2
         {
             try
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(SUBKEY_PATH, true);
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(SUBKEY_PATH, true);
                 if (key != null)
                 {
                     object obj = key.GetValue("LogLevel");

@@ -21,8 +21,8 @@ namespace PDF_View_2
         private Win32.RECT windowRect;
 
         /// <summary>
-        /// The logo is optional. A path that does not exist leaves the image empty instead of
-        /// failing.
+        /// The logo is optional. A path that does not exist, or a file that cannot be read as an
+        /// image, leaves the image empty instead of failing.
         /// </summary>
         internal LogoWindow(string deviceName, string optionalLogoFile = null)
         {
@@ -34,16 +34,23 @@ namespace PDF_View_2
             {
                 if (File.Exists(optionalLogoFile))
                 {
-                    using (var stream = new FileStream(optionalLogoFile, FileMode.Open, FileAccess.Read))
+                    try
                     {
-                        var bitmap = new BitmapImage();
-                        bitmap.BeginInit();
-                        // OnLoad reads the image fully, so the file is not kept open after the
-                        // using block.
-                        bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                        bitmap.StreamSource = stream;
-                        bitmap.EndInit();
-                        this.logo.Source = bitmap;
+                        using (var stream = new FileStream(optionalLogoFile, FileMode.Open, FileAccess.Read))
+                        {
+                            var bitmap = new BitmapImage();
+                            bitmap.BeginInit();
+                            // OnLoad reads the image fully, so the file is not kept open after the
+                            // using block.
+                            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                            bitmap.StreamSource = stream;
+                            bitmap.EndInit();
+                            this.logo.Source = bitmap;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.WriteLog("LogoWindow", LOG_LEVEL.LL_SUB_FUNC, "LogoWindow logo Exception: " + ex);
                     }
                 }
             }

@@ -30,6 +30,8 @@ namespace PdfSign
 
         private static int lastP = 0;
 
+        private int allScreenLeft;
+        private int allScreenTop;
         private int allScreenWidth;
         private int allScreenHeight;
         internal int digitizerWidth;
@@ -58,9 +60,9 @@ namespace PdfSign
                 return ErrorCode.AlreadyInitialized;
             }
             var rtn = InitLD1000();
-            // Only a device-open failure closes the device and unloads the DLL here. The other
-            // error codes return without this cleanup.
-            if (rtn == ErrorCode.DeviceOpenFail)
+            // Any failure once the DLL is loaded closes the device and unloads the DLL here, so a
+            // retry opens it afresh.
+            if (rtn != ErrorCode.Success && rtn != ErrorCode.DllLoadFail)
             {
                 Logger.WriteLog("LD1000Control", LOG_LEVEL.LL_TRACE_LOG, $"InitLD1000() failed, close device anyway.");
                 LD1000Native.CloseLd1000Device();
@@ -79,9 +81,9 @@ namespace PdfSign
                 return ErrorCode.AlreadyInitialized;
             }
             var rtn = await InitLD1000Async();
-            // Same cleanup rule as the synchronous path: only DeviceOpenFail closes the device and
-            // unloads the DLL.
-            if (rtn == ErrorCode.DeviceOpenFail)
+            // Same cleanup rule as the synchronous path: any failure once the DLL is loaded
+            // closes the device and unloads the DLL.
+            if (rtn != ErrorCode.Success && rtn != ErrorCode.DllLoadFail)
             {
                 Logger.WriteLog("LD1000Control", LOG_LEVEL.LL_TRACE_LOG, $"InitLD1000Async() failed, close device anyway.");
                 LD1000Native.CloseLd1000Device();
@@ -136,10 +138,13 @@ namespace PdfSign
             int cxVirtual = Win32.GetSystemMetrics(Win32.SystemMetric.SM_CXVIRTUALSCREEN);
             int yVirtual = Win32.GetSystemMetrics(Win32.SystemMetric.SM_YVIRTUALSCREEN);
             int cyVirtual = Win32.GetSystemMetrics(Win32.SystemMetric.SM_CYVIRTUALSCREEN);
-            // This is what MoveMouse and MoveMouseToPrimaryCenter divide by when they scale to the
-            // 0..65535 range.
-            allScreenWidth = cxVirtual - xVirtual;
-            allScreenHeight = cyVirtual - yVirtual;
+            // This is what MoveMouse and MoveMouseToPrimaryCenter take off and divide by when they
+            // scale to the 0..65535 range; the origin is negative when a monitor stands left of or
+            // above the primary one.
+            allScreenLeft = xVirtual;
+            allScreenTop = yVirtual;
+            allScreenWidth = cxVirtual;
+            allScreenHeight = cyVirtual;
 
             // Resets the shared pen state so the first packet with pressure produces a left down.
             // Without this, a stale non-zero value from an earlier session could swallow that
@@ -197,8 +202,8 @@ namespace PdfSign
             {
                 // Converts to the 0..65535 range that ABSOLUTE with VIRTUALDESK expects. With
                 // allScreenWidth=3200, x=2560 gives 2560*65536/3200 = 52428.
-                cx = (uint)(x * 65536 / allScreenWidth);
-                cy = (uint)(y * 65536 / allScreenHeight);
+                cx = (uint)((x - allScreenLeft) * 65536 / allScreenWidth);
+                cy = (uint)((y - allScreenTop) * 65536 / allScreenHeight);
             }
             try
             {
@@ -305,8 +310,8 @@ namespace PdfSign
             // dividing by zero.
             if (allScreenWidth != 0 && allScreenHeight != 0)
             {
-                x = (uint)(cx * 65536 / allScreenWidth);
-                y = (uint)(cy * 65536 / allScreenHeight);
+                x = (uint)((cx - allScreenLeft) * 65536 / allScreenWidth);
+                y = (uint)((cy - allScreenTop) * 65536 / allScreenHeight);
             }
             // send mouse move to x,y
             Win32.MOUSEEVENTF mef = Win32.MOUSEEVENTF.ABSOLUTE
@@ -490,7 +495,14 @@ namespace PdfSign
                 Logger.WriteLog("LD1000Control", LOG_LEVEL.LL_TRACE_LOG, $"InitLD1000()... done. Return={rtn2}");
                 // This must run after EnumDisplay, because the callback matches monitors by the
                 // screenDeviceName it set.
+                windowRect = new();
                 rtn2 = EnumModitors();
+                // Without the tablet's monitor there is no rectangle to map the pen onto.
+                if (windowRect.right == windowRect.left)
+                {
+                    Logger.WriteLog("LD1000Control", LOG_LEVEL.LL_SUB_FUNC, "Tablet monitor not found!");
+                    return ErrorCode.DeviceNotFound;
+                }
 
                 return ErrorCode.Success;
             }
@@ -542,6 +554,22 @@ namespace PdfSign
                 if (!connected)
                 {
                     Logger.WriteLog("LD1000Control", LOG_LEVEL.LL_SUB_FUNC, $"GetDeviceStatus() fail, return={rtn}");
+                    return ErrorCode.DeviceOpenFail;
+                }
+                // wait until PPAD firmware is ready, as the synchronous path does
+                int status = 0;
+                for (int retryCount = 0; retryCount < 30; retryCount++)
+                {
+                    rtn = LD1000Native.GetDeviceInfoInt(GetDeviceInfoId.HW_GET_STATUS, out status);
+                    if (rtn > 0 && status == 0)
+                    {
+                        break;
+                    }
+                    await Task.Delay(100);
+                }
+                if (rtn <= 0 || status != 0)
+                {
+                    Logger.WriteLog("LD1000Control", LOG_LEVEL.LL_SUB_FUNC, $"GetDeviceStatus() step 2 fail, return={rtn}, info2={status}");
                     return ErrorCode.DeviceOpenFail;
                 }
 
@@ -643,7 +671,13 @@ namespace PdfSign
                 // get device monitor info
                 bool rtn2 = EnumDisplay(deviceInfo.vendorID, deviceInfo.productID);
                 Logger.WriteLog("LD1000Control", LOG_LEVEL.LL_TRACE_LOG, $"InitLD1000Async()... done. Return={rtn2}");
+                windowRect = new();
                 rtn2 = EnumModitors();
+                if (windowRect.right == windowRect.left)
+                {
+                    Logger.WriteLog("LD1000Control", LOG_LEVEL.LL_SUB_FUNC, "Tablet monitor not found!");
+                    return ErrorCode.DeviceNotFound;
+                }
 
                 return ErrorCode.Success;
             }
@@ -861,11 +895,12 @@ namespace PdfSign
         {
             nint classGuid = Marshal.StringToHGlobalAuto("USB");
             Guid classId = Guid.Empty;
+            nint hDevInfo = IntPtr.Zero;
             try
             {
                 // These flags are DIGCF_PRESENT and DIGCF_ALLCLASSES, so only present devices are
                 // listed and the class GUID is ignored in favour of the "USB" enumerator.
-                nint hDevInfo = Win32.SetupDiGetClassDevs(ref classId, classGuid, IntPtr.Zero, 0x00000002 | 0x00000004);
+                hDevInfo = Win32.SetupDiGetClassDevs(ref classId, classGuid, IntPtr.Zero, 0x00000002 | 0x00000004);
                 Win32.SP_DEVINFO_DATA devInfo = new();
                 devInfo.cbSize = Marshal.SizeOf(devInfo);
                 for (int i = 0; Win32.SetupDiEnumDeviceInfo(hDevInfo, i, ref devInfo); i++)
@@ -887,6 +922,11 @@ namespace PdfSign
             {
                 Logger.WriteLog("LD1000Control", LOG_LEVEL.LL_ERROR, $"FindDevice() error: {e}");
             }
+            finally
+            {
+                Win32.SetupDiDestroyDeviceInfoList(hDevInfo);
+                Marshal.FreeHGlobal(classGuid);
+            }
             return false;
         }
 
@@ -898,7 +938,7 @@ namespace PdfSign
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DisplayLink\\DisplayLinkManager\\Configurations\\");
+                using RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DisplayLink\\DisplayLinkManager\\Configurations\\");
                 if (key != null)
                 {
                     string[] dc = key.GetSubKeyNames();

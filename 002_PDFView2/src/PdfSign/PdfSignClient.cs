@@ -44,7 +44,7 @@ namespace PdfSign
         DeviceType currentDeviceType = DeviceType.None;
 
         private static int lastP = 0;
-        private int ld700X, ld700Y, allScreenWidth, allScreenHeight;
+        private int ld700X, ld700Y, allScreenLeft, allScreenTop, allScreenWidth, allScreenHeight;
         private Win32.RECT windowRect;
         internal static bool UseZAZ { get; private set; } = false;
 
@@ -90,7 +90,7 @@ namespace PdfSign
 
             if (rtn != ErrorCode.Success)
             {
-                return rtn;
+                return CloseOnFail(rtn);
             }
 
             if (type == DeviceType.LD1000F)
@@ -98,7 +98,7 @@ namespace PdfSign
                 rtn = InitZAZ();
                 if (rtn != ErrorCode.Success)
                 {
-                    return rtn;
+                    return CloseOnFail(rtn);
                 }
                 UseZAZ = true;
             }
@@ -107,20 +107,20 @@ namespace PdfSign
                 UseZAZ = false;
             }
 
-            // If this or InitZAZ fails, the opened device is not closed and isInited stays false,
-            // so the call can be retried.
+            // If this or InitZAZ fails, the opened device and reader are closed and isInited stays
+            // false, so the call can be retried.
             rtn = ShowLogo(optionalLogo);
             if (rtn != ErrorCode.Success)
             {
-                return rtn;
+                return CloseOnFail(rtn);
             }
 
-            // isInited is set only after everything succeeds. The worker checks it in its loop and
-            // returns once it is false, so the worker may end before this line sets it.
-            StartLD1000Workder();
-
+            // isInited is set only after everything succeeds, and before the worker starts: the
+            // worker checks it in its loop and returns once it is false.
             currentDeviceType = type;
             isInited = true;
+
+            StartLD1000Workder();
 
             Logger.WriteLog("PdfSignClient",
                 LOG_LEVEL.LL_TRACE_LOG,
@@ -158,13 +158,13 @@ namespace PdfSign
                 return ErrorCode.DeviceUninitalized;
             }
 
-            // Unlike InitLD1000, this path skips the HW_GET_STATUS wait, the driver version log
-            // and the product name check.
+            // Unlike InitLD1000, this path skips the driver version log and the product name
+            // check.
             ErrorCode rtn = await InitLD1000Async();
 
             if (rtn != ErrorCode.Success)
             {
-                return rtn;
+                return CloseOnFail(rtn);
             }
 
             if (type == DeviceType.LD1000F)
@@ -172,7 +172,7 @@ namespace PdfSign
                 rtn = InitZAZ();
                 if (rtn != ErrorCode.Success)
                 {
-                    return rtn;
+                    return CloseOnFail(rtn);
                 }
                 UseZAZ = true;
             }
@@ -184,19 +184,36 @@ namespace PdfSign
             rtn = ShowLogo(optionalLogo);
             if (rtn != ErrorCode.Success)
             {
-                return rtn;
+                return CloseOnFail(rtn);
             }
-
-            StartLD1000Workder();
 
             currentDeviceType = type;
             isInited = true;
+
+            StartLD1000Workder();
 
             Logger.WriteLog("PdfSignClient",
                 LOG_LEVEL.LL_TRACE_LOG,
                 "PPLD1000_InitialAsync()... done.");
 
             return ErrorCode.Success;
+        }
+
+        /// <summary>
+        /// Closes the pad and the reader that a failed initialisation opened, so a retry opens
+        /// them afresh, and passes the failure on.
+        /// </summary>
+        private static ErrorCode CloseOnFail(ErrorCode rtn)
+        {
+            try
+            {
+                LD1000Native.CloseDevice();
+                ZAZ.UnInit();
+            }
+            catch { }
+
+            UseZAZ = false;
+            return rtn;
         }
 
         /// <summary>
@@ -392,10 +409,12 @@ namespace PdfSign
             int virtualScreenY = Win32.GetSystemMetrics(Win32.SystemMetric.SM_YVIRTUALSCREEN);
             int virtualScreenHeight = Win32.GetSystemMetrics(Win32.SystemMetric.SM_CYVIRTUALSCREEN);
 
-            // Width minus the origin, not plus: with a negative virtual-screen origin this grows
-            // the divisor used in MoveMouse.
-            allScreenWidth = virtualScreenWidth - virtualScreenX;
-            allScreenHeight = virtualScreenHeight - virtualScreenY;
+            // The virtual desktop can start left of or above the primary screen, so MoveMouse
+            // takes its origin off before scaling to its width and height.
+            allScreenLeft = virtualScreenX;
+            allScreenTop = virtualScreenY;
+            allScreenWidth = virtualScreenWidth;
+            allScreenHeight = virtualScreenHeight;
 
 
             //Prepare rectangle
@@ -616,9 +635,9 @@ namespace PdfSign
                     "SetPenMouse() error: " + ee);
             }
 
-            // Loops until cancellation. If the worker field is cleared, the null-conditional gives
-            // null, which is not false, so a null worker also ends the loop.
-            while (Ld1000Worker?.CancellationPending == false)
+            // Loops until this worker is cancelled. It checks its own worker, not the field, so a
+            // worker cancelled by PPLD1000_UnInitial ends even after a new one took the field.
+            while (!((BackgroundWorker)sender).CancellationPending)
             {
                 //check if exit sign window, but the thread is not exit
                 if (!isInited)
@@ -659,10 +678,8 @@ namespace PdfSign
                     return;
                 }
 
-                if (pdfWindow != null)
-                {
-                    pdfWindow.HandleLD1000(packets);
-                }
+                // Read once: the UI thread may clear the field when the sign window closes.
+                pdfWindow?.HandleLD1000(packets);
 
                 //Set cursor position on virtual display
                 MoveMouse(packets.X, packets.Y, packets.Press);
@@ -719,8 +736,8 @@ namespace PdfSign
             }
             // allScreenWidth and allScreenHeight are set in StartLD1000Workder, so MoveMouse must
             // only run after that method has filled them.
-            uint absolutePositionMouseX = (uint)(x * 65536 / allScreenWidth);
-            uint absolutePositionMouseY = (uint)(y * 65536 / allScreenHeight);
+            uint absolutePositionMouseX = (uint)((x - allScreenLeft) * 65536 / allScreenWidth);
+            uint absolutePositionMouseY = (uint)((y - allScreenTop) * 65536 / allScreenHeight);
 
             try
             {
@@ -984,7 +1001,7 @@ namespace PdfSign
                 }
 
                 // Only products whose name starts with PRODUCT_NAME are accepted, and a mismatch
-                // returns DeviceNotFound. The device stays open in that case.
+                // returns DeviceNotFound. The caller closes the device in that case.
                 if (!deviceInfo.ProductName.StartsWith(PRODUCT_NAME))
                 {
                     Logger.WriteLog("PdfSignClient",
@@ -1061,6 +1078,30 @@ namespace PdfSign
                     Logger.WriteLog("PdfSignClient",
                         LOG_LEVEL.LL_SUB_FUNC,
                         "GetDeviceStatus() fail, return=" + rtn);
+
+                    return ErrorCode.DeviceOpenFail;
+                }
+
+                // As in InitLD1000: wait until the firmware reports ready (HW_GET_STATUS 0).
+                int deviceOpenStatus = 0;
+                for (int retryCount = 0; retryCount < MAX_RETRY; retryCount++)
+                {
+                    rtn = LD1000Native.GetDeviceInfoInt(GetDeviceInfoId.HW_GET_STATUS, out deviceOpenStatus);
+
+                    if (rtn > 0 && deviceOpenStatus == 0)
+                    {
+                        break;
+                    }
+
+                    await Task.Delay(100);
+                }
+
+                if (rtn <= 0 || deviceOpenStatus != 0)
+                {
+                    Logger.WriteLog("PdfSignClient",
+                        LOG_LEVEL.LL_SUB_FUNC,
+                        "GetDeviceStatus() step 2 fail, return=" +
+                        rtn + ", info2=" + deviceOpenStatus);
 
                     return ErrorCode.DeviceOpenFail;
                 }
@@ -1379,11 +1420,12 @@ namespace PdfSign
         {
             IntPtr usb = Marshal.StringToHGlobalAuto("USB");
             Guid gGuid = Guid.Empty;
+            IntPtr h = IntPtr.Zero;
 
             try
             {
                 // 获取系统设备信息列表
-                IntPtr h = Win32.SetupDiGetClassDevs(ref gGuid, usb, IntPtr.Zero, 0x2 | 4);
+                h = Win32.SetupDiGetClassDevs(ref gGuid, usb, IntPtr.Zero, 0x2 | 4);
                 Win32.SP_DEVINFO_DATA _DevInfo = new();
                 _DevInfo.cbSize = Marshal.SizeOf(_DevInfo);
 
@@ -1411,6 +1453,11 @@ namespace PdfSign
                 Logger.WriteLog("PdfSignClient",
                     LOG_LEVEL.LL_MAIN_FUNC,
                     "FindDevice() error: " + e);
+            }
+            finally
+            {
+                Win32.SetupDiDestroyDeviceInfoList(h);
+                Marshal.FreeHGlobal(usb);
             }
 
             return false;
