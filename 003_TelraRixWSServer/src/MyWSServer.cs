@@ -39,11 +39,12 @@ namespace TelraRix_WS_Server
         protected override void OnMessage(MessageEventArgs e)
         {
             WSRetunParam retParam = new WSRetunParam();
+            WSParam param = null;
             string retJson;
 
             try
             {
-                WSParam param = JsonConvert.DeserializeObject<WSParam>(e.Data);
+                param = JsonConvert.DeserializeObject<WSParam>(e.Data);
                 WriteLog(LOG_LEVEL.LL_TRACE_LOG, "Client command: " + param.Command);
                 retParam.Command = param.Command;
 
@@ -148,7 +149,8 @@ namespace TelraRix_WS_Server
             {
                 Console.WriteLine(e2);
                 WriteLog(LOG_LEVEL.LL_SERIOUS_ERROR, $"OnMessage error: {e2}\nSocket data: {e.Data}");
-                retParam.Command = Command.SignEnd;
+                // A command that was read is named in its error reply.
+                retParam.Command = param?.Command ?? Command.SignEnd;
                 retParam.Data = e2.Message;
                 retParam.ErrorCode = ErrorCode.InvalidParameters.ToString();
             }
