@@ -31,6 +31,8 @@ namespace WpfDemo
       object sender,
       SelectionChangedEventArgs e)
     {
+      if (this.lvImageFiles.SelectedIndex < 0)
+        return;
       this.tbBase64Data.Text = this.imageFile[this.lvImageFiles.SelectedIndex];
     }
   }

@@ -72,6 +72,7 @@ namespace WpfDemo
       this.btnAbort.IsEnabled = false;
       this.btnSign.IsEnabled = true;
       this.btnBrowseSource.IsEnabled = true;
+      this.btnBrowseTarget.IsEnabled = true;
       this.btnNewSession.IsEnabled = true;
     }
 
@@ -223,6 +224,7 @@ namespace WpfDemo
       this.btnAbort.IsEnabled = false;
       this.btnSign.IsEnabled = true;
       this.btnBrowseSource.IsEnabled = true;
+      this.btnBrowseTarget.IsEnabled = true;
       this.btnNewSession.IsEnabled = true;
     }
 
@@ -263,7 +265,8 @@ namespace WpfDemo
           Margin = new Thickness(1.0, 0.0, 1.0, 0.0),
           Fill = (Brush) new SolidColorBrush(System.Windows.Media.Color.FromArgb(colorDialog.Color.A, colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B))
         });
-      this.lbDefaultColor.Visibility = Visibility.Hidden;
+      if (this.colorPanel.Children.Count > 0)
+        this.lbDefaultColor.Visibility = Visibility.Hidden;
       if (this.colorPanel.Children.Count < 10)
         return;
       this.btnAddColor.IsEnabled = false;
@@ -324,6 +327,9 @@ namespace WpfDemo
       }
       catch (Exception ex)
       {
+        this.progress.Visibility = Visibility.Hidden;
+        this.btnLD1000F.IsEnabled = this.btnLD1000.IsEnabled = true;
+        this.signClient = (PdfSignClient) null;
         this.tbStatus.Text = "Initial error: " + ex?.ToString();
       }
     }
