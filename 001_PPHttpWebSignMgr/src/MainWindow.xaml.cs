@@ -992,6 +992,12 @@ namespace PPHttpWebSignMgr
                     }
                 }
             }
+            else if (nPress <= 0 && bPenDown)
+            {
+                // A press that began outside the canvases is released where the cursor was left.
+                bPenDown = false;
+                mouse_event((int)MouseEventFlags.LEFTUP, 0, 0, 0, 0);
+            }
         }
 
         [DllImport("user32.dll")]
@@ -1077,14 +1083,10 @@ namespace PPHttpWebSignMgr
                                 else
                                 {
                                     bValidURL = false;
-                                    PostMessage(m_PPHttpWebSignDriverMainWndHandle,
-                                        RESPONSE_CMD_FROM_PPHTTPWEBSIGNMGR,
-                                        m_MainWndHandle, MAKELPARAM(ERRID_LD1000_INVALID_URL,
-                                        RESPONSE_CMD_ID_NAVIGATE));
                                     DebugWriter.WriteLog("ProcessRequestCmdFromPPHttpWebSignDriver(), " +
                                         "Rx REQUEST_CMD_ID_NAVIGATE, Caught Invalid URL !");
                                     // This break leaves the switch case from inside try, so
-                                    // finally still runs and posts INVALID_URL a second time.
+                                    // finally still runs and posts the one INVALID_URL answer.
                                     break;
                                 }
                             }
@@ -1522,8 +1524,8 @@ namespace PPHttpWebSignMgr
                                 bResult.ToString());
                             if (bResult)
                             {
-                                // If the file is not ready within 3 s, no response is posted at
-                                // all.
+                                // If the file is not ready within 3 s, the driver is told there is
+                                // no image.
                                 if (CheckIfTheFileIsReady(strFinalSignFPImageFilePath))
                                 {                                    
                                     if (m_bEnableDateTimeInfo)
@@ -1534,6 +1536,13 @@ namespace PPHttpWebSignMgr
                                         RESPONSE_CMD_FROM_PPHTTPWEBSIGNMGR,
                                         IntPtr.Zero,
                                         MAKELPARAM(ERRID_NO_ERROR, RESPONSE_CMD_ID_GET_FINAL_SIGN_IMAGE_BASE64_DATA));
+                                }
+                                else
+                                {
+                                    PostMessage(m_PPHttpWebSignDriverMainWndHandle,
+                                        RESPONSE_CMD_FROM_PPHTTPWEBSIGNMGR,
+                                        IntPtr.Zero,
+                                        MAKELPARAM(ERRID_NO_SIGN_OR_FP_DATA, RESPONSE_CMD_ID_GET_FINAL_SIGN_IMAGE_BASE64_DATA));
                                 }
                             }
                             else

@@ -54,6 +54,7 @@ namespace PPHttpWebSignMgr
             var hdc = ImportDll.CreateDC("DISPLAY", null, null, IntPtr.Zero);
 
             int HORZRES_value = ImportDll.GetDeviceCaps(hdc, HORZRES);
+            ImportDll.DeleteDC(hdc);
 
             nRet = HORZRES_value;
             return nRet;
@@ -70,6 +71,7 @@ namespace PPHttpWebSignMgr
             var hdc = ImportDll.CreateDC("DISPLAY", null, null, IntPtr.Zero);
 
             int VERTRES_value = ImportDll.GetDeviceCaps(hdc, DESKTOPVERTRES);
+            ImportDll.DeleteDC(hdc);
 
             nRet = VERTRES_value;
             return nRet;
