@@ -443,7 +443,7 @@ namespace PPHttpWebSignMgr
                     {
                         File.Delete(m_strTempFPImageFilePath);
                     }
-                    m_nLastFPImageQality = -1;
+                    m_nLastFPImageQuality = -1;
                     m_strFPFeatureBase64Data = String.Empty;
                     ClearSignCanvasObjData(true);
                 }
@@ -1049,7 +1049,7 @@ namespace PPHttpWebSignMgr
                         {
                             File.Delete(m_strTempFPImageFilePath);
                         }
-                        m_nLastFPImageQality = -1;
+                        m_nLastFPImageQuality = -1;
                         m_strFPFeatureBase64Data = String.Empty;
 
                         ClearSignCanvasObjData(true);
@@ -1478,7 +1478,7 @@ namespace PPHttpWebSignMgr
                         {
                             File.Delete(m_strTempFPImageFilePath);
                         }
-                        m_nLastFPImageQality = -1;
+                        m_nLastFPImageQuality = -1;
 
                         TelraRixDrv_ClearSignWnd();
                         m_strFPFeatureBase64Data = String.Empty;
@@ -2244,7 +2244,7 @@ namespace PPHttpWebSignMgr
 
         string m_strTempFPImageFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) +
             "\\tempFPImage.bmp";
-        int m_nLastFPImageQality = -1;
+        int m_nLastFPImageQuality = -1;
 
         /// <summary>
         /// Worker thread: captures fingerprints and keeps only an image better than the best so
@@ -2283,12 +2283,12 @@ namespace PPHttpWebSignMgr
                         nImgQuality = ZAZGetImgQuality(nFPImageX, nFPImageY, image);
                         // The quality must strictly improve; the bar is reset to -1 by navigate,
                         // clear and re-init.
-                        if (nImgQuality <= m_nLastFPImageQality)
+                        if (nImgQuality <= m_nLastFPImageQuality)
                         {
                             continue;
                         }
 
-                        m_nLastFPImageQality = nImgQuality;
+                        m_nLastFPImageQuality = nImgQuality;
 
                         DebugWriter.WriteLog("BkgrndFingerPrintWorker_DoWork(), b4 call ZAZNative.ZAZImgData2BMP()...");
                         nResult = ZAZNative.ZAZImgData2BMP(image, m_strTempFPImageFilePath);

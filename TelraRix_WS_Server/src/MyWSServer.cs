@@ -38,7 +38,7 @@ namespace TelraRix_WS_Server
 
         protected override void OnMessage(MessageEventArgs e)
         {
-            WSRetunParam retParam = new WSRetunParam();
+            WSReturnParam retParam = new WSReturnParam();
             WSParam param = null;
             string retJson;
 
@@ -201,7 +201,7 @@ namespace TelraRix_WS_Server
 
             WsSignReturnParam retParam = new WsSignReturnParam(args, file);
 
-            var retWr = new WSRetunParam
+            var retWr = new WSReturnParam
             {
                 Command = Command.SignEnd,
                 ErrorCode = args.ErrorCode.ToString(),
@@ -216,7 +216,7 @@ namespace TelraRix_WS_Server
         {
             WriteLog(LOG_LEVEL.LL_TRACE_LOG, "Sending rating result=" + code + ", rating=" + rating);
 
-            var retWr = new WSRetunParam
+            var retWr = new WSReturnParam
             {
                 Command = Command.RatingEnd,
                 ErrorCode = code.ToString(),
@@ -227,9 +227,9 @@ namespace TelraRix_WS_Server
             Send(json);
         }
 
-        private string SaveTempImage(string basr64string)
+        private string SaveTempImage(string base64String)
         {
-            if (String.IsNullOrEmpty(basr64string))
+            if (String.IsNullOrEmpty(base64String))
                 return null;
 
             try
@@ -240,7 +240,7 @@ namespace TelraRix_WS_Server
                     File.Delete(fileName);
                 }
 
-                var imageBytes = Convert.FromBase64String(basr64string);
+                var imageBytes = Convert.FromBase64String(base64String);
                 File.WriteAllBytes(fileName, imageBytes);
                 return fileName;
             }

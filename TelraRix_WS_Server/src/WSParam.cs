@@ -39,7 +39,7 @@ namespace TelraRix_WS_Server
     /// The answer to a command, or a SignEnd / RatingEnd message; ErrorCode is a PdfSign.ErrorCode
     /// name.
     /// </summary>
-    public class WSRetunParam
+    public class WSReturnParam
     {
         public Command Command { get; set; }
         public string ErrorCode { get; set; }

@@ -133,11 +133,11 @@ namespace WpfDemo
 
     private void BtnSign_OnClick(object sender, RoutedEventArgs e)
     {
-      List<System.Drawing.Color> intArrayColors = new List<System.Drawing.Color>();
+      List<System.Drawing.Color> fingerprintColors = new List<System.Drawing.Color>();
       foreach (UIElement child in this.colorPanel.Children)
       {
         if (child is Rectangle rectangle && rectangle.Fill is SolidColorBrush fill)
-          intArrayColors.Add(System.Drawing.Color.FromArgb((int) fill.Color.A, (int) fill.Color.R, (int) fill.Color.G, (int) fill.Color.B));
+          fingerprintColors.Add(System.Drawing.Color.FromArgb((int) fill.Color.A, (int) fill.Color.R, (int) fill.Color.G, (int) fill.Color.B));
       }
       System.Drawing.Color color = System.Drawing.Color.Black;
       if (this.strokeColorGrid.Background is SolidColorBrush background)
@@ -149,7 +149,7 @@ namespace WpfDemo
         Password = (string) null,
         StrokeThickness = (int) this.strokeSlider.Value,
         StrokeColor = color,
-        FingerprintColors = intArrayColors,
+        FingerprintColors = fingerprintColors,
         SessionId = this.sessionId
       });
       this.tbStatus.Text = "PPLD1000StartSign: " + errorCode.ToString();

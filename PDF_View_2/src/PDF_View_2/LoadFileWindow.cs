@@ -84,7 +84,7 @@ namespace PDF_View_2
             // Browsing is enabled only after the device and display are ready, so no file can be
             // picked before then.
             btnBrowseSource.IsEnabled = true;
-            UpdatStatus(PDF_View_2.Properties.Resources.MsgReady);
+            UpdateStatus(PDF_View_2.Properties.Resources.MsgReady);
         }
 
         private void BtnBrowseSource_OnClick(object sender, RoutedEventArgs e)
@@ -110,7 +110,7 @@ namespace PDF_View_2
                         btnBrowseTarget.IsEnabled = true;
                         btnSign.IsEnabled = true;
                         btnView.IsEnabled = false;
-                        UpdatStatus(PDF_View_2.Properties.Resources.MsgClickStart);
+                        UpdateStatus(PDF_View_2.Properties.Resources.MsgClickStart);
                     }
                     catch (Exception ex)
                     {
@@ -156,13 +156,13 @@ namespace PDF_View_2
                 if (!connected)
                 {
                     Logger.WriteLog("LoadWindow", LOG_LEVEL.LL_SERIOUS_ERROR, "LD1000Native.GetDeviceStatus() error=" + rtn.ToString());
-                    UpdatStatus(PDF_View_2.Properties.Resources.LD1000InitialError + "(" + rtn.ToString() + ")");
+                    UpdateStatus(PDF_View_2.Properties.Resources.LD1000InitialError + "(" + rtn.ToString() + ")");
                     return;
                 }
             }
             catch (Exception ex)
             {
-                UpdatStatus(PDF_View_2.Properties.Resources.LD700InitialError + ex.Message);
+                UpdateStatus(PDF_View_2.Properties.Resources.LD700InitialError + ex.Message);
                 return;
             }
 
@@ -194,7 +194,7 @@ namespace PDF_View_2
             // an earlier signing.
             if (!Ld1000Worker.IsBusy) Ld1000Worker.RunWorkerAsync();      // start the worker thread
 
-            UpdatStatus(PDF_View_2.Properties.Resources.MsgSigning);
+            UpdateStatus(PDF_View_2.Properties.Resources.MsgSigning);
             Logger.WriteLog("LoadWindow", LOG_LEVEL.LL_TRACE_LOG, "BtnSign_OnClick()... done.");
         }
 
@@ -207,7 +207,7 @@ namespace PDF_View_2
                 // Success is passed as the close code. PdfWindow_Closed then sees isAbort and
                 // skips the finished handling.
                 pdfWindow.ForceClose(PdfSign.ErrorCode.Success);
-                UpdatStatus(PDF_View_2.Properties.Resources.MsgAborted);
+                UpdateStatus(PDF_View_2.Properties.Resources.MsgAborted);
                 Logger.WriteLog("LoadWindow", LOG_LEVEL.LL_TRACE_LOG, "Aborted.");
             }
         }
@@ -233,11 +233,11 @@ namespace PDF_View_2
                 if (pdfWindow.HasSaveFile)
                 {
                     btnView.IsEnabled = true;
-                    UpdatStatus(PDF_View_2.Properties.Resources.MsgFinished);
+                    UpdateStatus(PDF_View_2.Properties.Resources.MsgFinished);
                 }
                 else
                 {
-                    UpdatStatus(PDF_View_2.Properties.Resources.MsgFinishNotSaved);
+                    UpdateStatus(PDF_View_2.Properties.Resources.MsgFinishNotSaved);
                 }
             }
 
@@ -278,14 +278,14 @@ namespace PDF_View_2
             {
                 if (!ZAZ.Init())
                 {
-                    UpdatStatus(PDF_View_2.Properties.Resources.ErrorIdFingerprintInitFail);
+                    UpdateStatus(PDF_View_2.Properties.Resources.ErrorIdFingerprintInitFail);
                     return false;
                 }
                 return true;
             }
             catch(Exception ex)
             {
-                UpdatStatus(PDF_View_2.Properties.Resources.ErrorIdFingerprintInitFail + "\n" + ex.Message);
+                UpdateStatus(PDF_View_2.Properties.Resources.ErrorIdFingerprintInitFail + "\n" + ex.Message);
             }
             return false;
         }
@@ -296,7 +296,7 @@ namespace PDF_View_2
             try
             {
                 // 作開啟 HID 裝置操作
-                UpdatStatus(PDF_View_2.Properties.Resources.LD1000Initial);
+                UpdateStatus(PDF_View_2.Properties.Resources.LD1000Initial);
                 int rtn = LD1000.LD1000Native.openDevice();
                 // openDevice counts as success only when it returns exactly 1. Any other value,
                 // including other positive values, aborts start-up.
@@ -304,7 +304,7 @@ namespace PDF_View_2
                 {
                     Logger.WriteLog("LoadWindow", LOG_LEVEL.LL_SUB_FUNC, "openDevice() fail, return=" + rtn.ToString());
                     string strMessage = PDF_View_2.Properties.Resources.LD1000InitialError + "(" + rtn.ToString()+")";
-                    UpdatStatus(strMessage);
+                    UpdateStatus(strMessage);
                     return false;
                 }
 
@@ -322,7 +322,7 @@ namespace PDF_View_2
                 {
                     Logger.WriteLog("LoadWindow", LOG_LEVEL.LL_SUB_FUNC, "GetDeviceStatus() fail, return=" + rtn.ToString());
                     string strMessage = PDF_View_2.Properties.Resources.LD1000InitialError + PDF_View_2.Properties.Resources.ErrorIdNoDevice;
-                    UpdatStatus(strMessage);
+                    UpdateStatus(strMessage);
                     return false;
                 }
 
@@ -405,7 +405,7 @@ namespace PDF_View_2
             catch(Exception ex)
             {
                 Logger.WriteLog("LoadWindow", LOG_LEVEL.LL_ERROR, "InitLD1000() error: "+ex);
-                UpdatStatus(PDF_View_2.Properties.Resources.LD1000InitialError + ex.Message);
+                UpdateStatus(PDF_View_2.Properties.Resources.LD1000InitialError + ex.Message);
                 return false;
             }
         }
@@ -419,7 +419,7 @@ namespace PDF_View_2
                 if (retCode != 0)
                 {
                     Logger.WriteLog("LoadWindow", LOG_LEVEL.LL_SERIOUS_ERROR, "LD700Native.GetDeviceStatus() error="+retCode.ToString());
-                    UpdatStatus(PDF_View_2.Properties.Resources.LD700InitialError + ErrorId.ErrorIdToMessage(retCode));
+                    UpdateStatus(PDF_View_2.Properties.Resources.LD700InitialError + ErrorId.ErrorIdToMessage(retCode));
                     return false;
                 }
 
@@ -428,7 +428,7 @@ namespace PDF_View_2
                 if (retCode != 0)
                 {
                     Logger.WriteLog("LoadWindow", LOG_LEVEL.LL_SERIOUS_ERROR, "LD700Native.GetDeviceInfo() error="+retCode.ToString());
-                    UpdatStatus(PDF_View_2.Properties.Resources.LD700InitialError + ErrorId.ErrorIdToMessage(retCode));
+                    UpdateStatus(PDF_View_2.Properties.Resources.LD700InitialError + ErrorId.ErrorIdToMessage(retCode));
                     return false;
                 }
 
@@ -439,7 +439,7 @@ namespace PDF_View_2
             catch(Exception ex)
             {
                 Logger.WriteLog("LoadWindow", LOG_LEVEL.LL_ERROR, "InitLD700() error: "+ex);
-                UpdatStatus(PDF_View_2.Properties.Resources.LD700InitialError + ex.Message);
+                UpdateStatus(PDF_View_2.Properties.Resources.LD700InitialError + ex.Message);
                 return false;
             }
         }
@@ -491,12 +491,12 @@ namespace PDF_View_2
             catch (Exception ex)
             {
                 Logger.WriteLog("LoadWindow", LOG_LEVEL.LL_ERROR, "EnumDisplay() error: "+ex);
-                UpdatStatus(PDF_View_2.Properties.Resources.MsgDisplayError + ex.Message);
+                UpdateStatus(PDF_View_2.Properties.Resources.MsgDisplayError + ex.Message);
                 return false;
             }
         }
 
-        private void UpdatStatus(string status)
+        private void UpdateStatus(string status)
         {
             // Resource strings may hold a literal backslash-n, and it is turned into a real line
             // break here.

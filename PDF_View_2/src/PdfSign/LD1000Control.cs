@@ -496,7 +496,7 @@ namespace PdfSign
                 // This must run after EnumDisplay, because the callback matches monitors by the
                 // screenDeviceName it set.
                 windowRect = new();
-                rtn2 = EnumModitors();
+                rtn2 = EnumMonitors();
                 // Without the tablet's monitor there is no rectangle to map the pen onto.
                 if (windowRect.right == windowRect.left)
                 {
@@ -672,7 +672,7 @@ namespace PdfSign
                 bool rtn2 = EnumDisplay(deviceInfo.vendorID, deviceInfo.productID);
                 Logger.WriteLog("LD1000Control", LOG_LEVEL.LL_TRACE_LOG, $"InitLD1000Async()... done. Return={rtn2}");
                 windowRect = new();
-                rtn2 = EnumModitors();
+                rtn2 = EnumMonitors();
                 if (windowRect.right == windowRect.left)
                 {
                     Logger.WriteLog("LD1000Control", LOG_LEVEL.LL_SUB_FUNC, "Tablet monitor not found!");
@@ -809,7 +809,7 @@ namespace PdfSign
             return false;
         }
 
-        private bool EnumModitors()
+        private bool EnumMonitors()
         {
             // enum all moniters in system, get the moniter of the LD1000
             var enumMonitorsDelegate = new Win32.EnumMonitorsDelegate(MyEnumMonitorsDelegate);

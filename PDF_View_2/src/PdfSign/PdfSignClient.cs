@@ -44,7 +44,7 @@ namespace PdfSign
         DeviceType currentDeviceType = DeviceType.None;
 
         private static int lastP = 0;
-        private int ld700X, ld700Y, allScreenLeft, allScreenTop, allScreenWidth, allScreenHeight;
+        private int digitizerWidth, digitizerHeight, allScreenLeft, allScreenTop, allScreenWidth, allScreenHeight;
         private Win32.RECT windowRect;
         internal static bool UseZAZ { get; private set; } = false;
 
@@ -120,7 +120,7 @@ namespace PdfSign
             currentDeviceType = type;
             isInited = true;
 
-            StartLD1000Workder();
+            StartLD1000Worker();
 
             Logger.WriteLog("PdfSignClient",
                 LOG_LEVEL.LL_TRACE_LOG,
@@ -190,7 +190,7 @@ namespace PdfSign
             currentDeviceType = type;
             isInited = true;
 
-            StartLD1000Workder();
+            StartLD1000Worker();
 
             Logger.WriteLog("PdfSignClient",
                 LOG_LEVEL.LL_TRACE_LOG,
@@ -398,11 +398,11 @@ namespace PdfSign
         /// <summary>
         /// Start to monitor the PP-LD1000 device.
         /// </summary>
-        private void StartLD1000Workder()
+        private void StartLD1000Worker()
         {
             //cal the scaling factor
-            ld700X = deviceInfo.MonitorBounds.right - deviceInfo.MonitorBounds.left;
-            ld700Y = deviceInfo.MonitorBounds.bottom - deviceInfo.MonitorBounds.top;
+            digitizerWidth = deviceInfo.MonitorBounds.right - deviceInfo.MonitorBounds.left;
+            digitizerHeight = deviceInfo.MonitorBounds.bottom - deviceInfo.MonitorBounds.top;
 
             int virtualScreenX = Win32.GetSystemMetrics(Win32.SystemMetric.SM_XVIRTUALSCREEN);
             int virtualScreenWidth = Win32.GetSystemMetrics(Win32.SystemMetric.SM_CXVIRTUALSCREEN);
@@ -722,8 +722,8 @@ namespace PdfSign
         private void MoveMouse(int x, int y, int p)
         {
             //move mouse to screen
-            x = x * (windowRect.right - windowRect.left) / ld700X;
-            y = y * (windowRect.bottom - windowRect.top) / ld700Y;
+            x = x * (windowRect.right - windowRect.left) / digitizerWidth;
+            y = y * (windowRect.bottom - windowRect.top) / digitizerHeight;
             x += windowRect.left;
             y += windowRect.top;
 
@@ -734,7 +734,7 @@ namespace PdfSign
             {
                 y = windowRect.bottom - 1;
             }
-            // allScreenWidth and allScreenHeight are set in StartLD1000Workder, so MoveMouse must
+            // allScreenWidth and allScreenHeight are set in StartLD1000Worker, so MoveMouse must
             // only run after that method has filled them.
             uint absolutePositionMouseX = (uint)((x - allScreenLeft) * 65536 / allScreenWidth);
             uint absolutePositionMouseY = (uint)((y - allScreenTop) * 65536 / allScreenHeight);
