@@ -341,9 +341,8 @@ namespace PPHttpWebSignMgr
             else
             {
                 DebugWriter.WriteLog("MainWindow(), ERRID_INPUT_PARAMETER, exit now !!!");
-                int nReturn = ERRID_INPUT_PARAMETER;
                 Close();
-                Environment.Exit(nReturn);
+                Environment.Exit(ERRID_INPUT_PARAMETER);
             }
             Loaded += new RoutedEventHandler(MainWindow_Loaded);
             Closing += MainWindow_Closing;
@@ -1017,10 +1016,7 @@ namespace PPHttpWebSignMgr
 
         UInt16 MAKEWORD(byte bLow, byte bHigh)
         {
-            UInt16 result;
-
-            result = (UInt16)(bLow | (bHigh << 8));
-            return result;
+            return (UInt16)(bLow | (bHigh << 8));
         }
 
         /// <summary>
@@ -1286,7 +1282,7 @@ namespace PPHttpWebSignMgr
                             (short)requestParas.nSignCanvasRectLeft, (short)requestParas.nSignCanvasRectTop,
                             (short)requestParas.nSignCanvasRectWidth, (short)requestParas.nSignCanvasRectHeight,
                             (short)requestParas.nSignCanvasPenWidthLevel, (short)requestParas.nSignCanvasPenStyle,
-                            (uint)requestParas.nSignCanvasPenColor);
+                            requestParas.nSignCanvasPenColor);
 
                         // lParam carries the canvas UID. An unknown UID adds a new canvas and
                         // resets the crop box.
@@ -2036,8 +2032,7 @@ namespace PPHttpWebSignMgr
 
                 m_SignCanvasObjList[nIndex] = signCanvasObj;
 
-                TelraRixDrv_RenderRawDataOnSignWnd((Int16)UDM_TELRARIX_LD1000_PENUP,
-                    (Int16)0, (Int16)0, (Int16)0);
+                TelraRixDrv_RenderRawDataOnSignWnd((Int16)UDM_TELRARIX_LD1000_PENUP, 0, 0, 0);
             }
         }
 

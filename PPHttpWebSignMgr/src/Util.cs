@@ -48,7 +48,6 @@ namespace PPHttpWebSignMgr
 
         public static int GetPrimaryScreenPhysicalWidth()
         {
-            int nRet = 0;
             int HORZRES = 8;
 
             var hdc = ImportDll.CreateDC("DISPLAY", null, null, IntPtr.Zero);
@@ -56,14 +55,11 @@ namespace PPHttpWebSignMgr
             int HORZRES_value = ImportDll.GetDeviceCaps(hdc, HORZRES);
             ImportDll.DeleteDC(hdc);
 
-            nRet = HORZRES_value;
-            return nRet;
+            return HORZRES_value;
         }
 
         public static int GetPrimaryScreenPhysicalHeight()
         {
-            int nRet = 0;
-
             // The physical width comes from HORZRES and the height from DESKTOPVERTRES, two
             // different measures.
             int DESKTOPVERTRES = 117;
@@ -73,8 +69,7 @@ namespace PPHttpWebSignMgr
             int VERTRES_value = ImportDll.GetDeviceCaps(hdc, DESKTOPVERTRES);
             ImportDll.DeleteDC(hdc);
 
-            nRet = VERTRES_value;
-            return nRet;
+            return VERTRES_value;
         }
     }
 }

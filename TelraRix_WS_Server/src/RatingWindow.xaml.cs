@@ -108,7 +108,7 @@ namespace TelraRix_WS_Server
                             Logger.WriteLog("Server", LOG_LEVEL.LL_TRACE_LOG, "Found LD1000 at iDevNum=" + id + " name=" + d.DeviceName);
 
                             var mode = new Win32.DEVMODE();
-                            Win32.EnumDisplaySettings(d.DeviceName, -1, ref mode);
+                            Win32.EnumDisplaySettings(d.DeviceName, Win32.ENUM_CURRENT_SETTINGS, ref mode);
                             Logger.WriteLog("Server", LOG_LEVEL.LL_TRACE_LOG, string.Format("x={0} y={1} w={2} h={3}", mode.dmPositionX, mode.dmPositionY, mode.dmPelsWidth, mode.dmPelsHeight));
 
                             deviceName = d.DeviceName;

@@ -61,7 +61,7 @@ namespace TelraRix_WS_Server
             tbPort.Text = Properties.Settings.Default.ListenPort.ToString();
 
             var logLevel = Logger.GetLogLevel();
-            chkLog.IsChecked = ((int)logLevel >= 3);
+            chkLog.IsChecked = logLevel >= LOG_LEVEL.LL_ERROR;
         }
 
         private void BtnOK_OnClick(object sender, RoutedEventArgs e)

@@ -19,8 +19,7 @@ namespace WpfDemo
       this.imageFile = imageFile;
       for (int index = 0; index < imageFile.Count; ++index)
       {
-        string str = "Image #" + index.ToString();
-        int num = this.lvImageFiles.Items.Add((object) str);
+        this.lvImageFiles.Items.Add("Image #" + index.ToString());
       }
       if (this.lvImageFiles.Items.Count <= 0)
         return;

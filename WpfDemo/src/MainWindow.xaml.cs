@@ -40,7 +40,7 @@ namespace WpfDemo
 
     private void MainWindow_SourceInitialized(object sender, EventArgs e)
     {
-      this.myHandle = new WindowInteropHelper((Window) this).EnsureHandle();
+      this.myHandle = new WindowInteropHelper(this).EnsureHandle();
       this.hwndSource = HwndSource.FromHwnd(this.myHandle);
       if (this.hwndSource != null)
         this.hwndSource.AddHook(new HwndSourceHook(this.WndProc));
@@ -84,8 +84,8 @@ namespace WpfDemo
         fileDialog.Title = "Open PDF file...";
         if (fileDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
           return;
-        this.imageFile = (List<string>) null;
-        this.imageData = (List<string>) null;
+        this.imageFile = null;
+        this.imageData = null;
         this.tbSourceFile.Text = fileDialog.FileName;
         try
         {
@@ -102,7 +102,7 @@ namespace WpfDemo
         catch (Exception ex)
         {
           string str = "Invalid PDF file:\n" + fileDialog.FileName + "\n" + ex.Message;
-          int num = (int) MessageBox.Show((Window) this, str, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+          MessageBox.Show(this, str, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
       }
     }
@@ -118,7 +118,7 @@ namespace WpfDemo
           return;
         if (string.Equals(this.tbSourceFile.Text, fileDialog.FileName, StringComparison.OrdinalIgnoreCase))
         {
-          int num = (int) MessageBox.Show((Window) this, "You cannot save to the same PDF file.", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+          MessageBox.Show(this, "You cannot save to the same PDF file.", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
         else
           this.tbTargetFile.Text = fileDialog.FileName;
@@ -137,16 +137,16 @@ namespace WpfDemo
       foreach (UIElement child in this.colorPanel.Children)
       {
         if (child is Rectangle rectangle && rectangle.Fill is SolidColorBrush fill)
-          fingerprintColors.Add(System.Drawing.Color.FromArgb((int) fill.Color.A, (int) fill.Color.R, (int) fill.Color.G, (int) fill.Color.B));
+          fingerprintColors.Add(System.Drawing.Color.FromArgb(fill.Color.A, fill.Color.R, fill.Color.G, fill.Color.B));
       }
       System.Drawing.Color color = System.Drawing.Color.Black;
       if (this.strokeColorGrid.Background is SolidColorBrush background)
-        color = System.Drawing.Color.FromArgb((int) background.Color.A, (int) background.Color.R, (int) background.Color.G, (int) background.Color.B);
+        color = System.Drawing.Color.FromArgb(background.Color.A, background.Color.R, background.Color.G, background.Color.B);
       ErrorCode errorCode = this.signClient.PPLD1000_StartSign(new SignParam()
       {
         InputFile = this.tbSourceFile.Text,
         OutputFile = this.tbTargetFile.Text,
-        Password = (string) null,
+        Password = null,
         StrokeThickness = (int) this.strokeSlider.Value,
         StrokeColor = color,
         FingerprintColors = fingerprintColors,
@@ -174,13 +174,13 @@ namespace WpfDemo
         }
         catch (Exception ex)
         {
-          int num1 = (int) MessageBox.Show((Window) this, ex.ToString(), "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+          MessageBox.Show(this, ex.ToString(), "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
       }
       else
       {
         string str = "Invalid target PDF file:\n" + this.tbTargetFile.Text;
-        int num2 = (int) MessageBox.Show((Window) this, str, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+        MessageBox.Show(this, str, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
       }
     }
 
@@ -188,7 +188,7 @@ namespace WpfDemo
     {
       if (this.imageFile == null || this.imageFile.Count == 0)
       {
-        int num = (int) MessageBox.Show((Window) this, "No image file to view.", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+        MessageBox.Show(this, "No image file to view.", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
       }
       else
       {
@@ -198,7 +198,7 @@ namespace WpfDemo
         }
         catch (Exception ex)
         {
-          int num = (int) MessageBox.Show((Window) this, ex.ToString(), "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+          MessageBox.Show(this, ex.ToString(), "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
       }
     }
@@ -207,13 +207,13 @@ namespace WpfDemo
     {
       if (this.imageData == null || this.imageData.Count == 0)
       {
-        int num = (int) MessageBox.Show((Window) this, "No image base64 to view.", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+        MessageBox.Show(this, "No image base64 to view.", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
       }
       else
       {
         new ImageBase64Window(this.imageData)
         {
-          Owner = (Window) this
+          Owner = this
         }.ShowDialog();
       }
     }
@@ -258,12 +258,12 @@ namespace WpfDemo
         return;
       System.Windows.Forms.ColorDialog colorDialog = new System.Windows.Forms.ColorDialog();
       if (colorDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-        this.colorPanel.Children.Add((UIElement) new Rectangle()
+        this.colorPanel.Children.Add(new Rectangle()
         {
           Width = 28.0,
           Height = 28.0,
           Margin = new Thickness(1.0, 0.0, 1.0, 0.0),
-          Fill = (Brush) new SolidColorBrush(System.Windows.Media.Color.FromArgb(colorDialog.Color.A, colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B))
+          Fill = new SolidColorBrush(System.Windows.Media.Color.FromArgb(colorDialog.Color.A, colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B))
         });
       if (this.colorPanel.Children.Count > 0)
         this.lbDefaultColor.Visibility = Visibility.Hidden;
@@ -284,7 +284,7 @@ namespace WpfDemo
       System.Windows.Forms.ColorDialog colorDialog = new System.Windows.Forms.ColorDialog();
       if (colorDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
         return;
-      this.strokeColorGrid.Background = (Brush) new SolidColorBrush(System.Windows.Media.Color.FromArgb(colorDialog.Color.A, colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B));
+      this.strokeColorGrid.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(colorDialog.Color.A, colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B));
     }
 
     private async void BtnLD1000_OnClick(object sender, RoutedEventArgs e)
@@ -307,7 +307,7 @@ namespace WpfDemo
         string logoFilePath = Path.Combine(AppDomain.CurrentDomain.RelativeSearchPath ?? AppDomain.CurrentDomain.BaseDirectory, "logo file.jpg");
         ErrorCode errorCode = await this.signClient.PPLD1000_InitialAsync(type, logoFilePath);
         this.progress.Visibility = Visibility.Hidden;
-        this.tbStatus.Text = string.Format("PPLD1000Initial {0}: {1}", (object) type, (object) errorCode);
+        this.tbStatus.Text = string.Format("PPLD1000Initial {0}: {1}", type, errorCode);
         if (errorCode == ErrorCode.Success)
         {
           this.signClient.SignEnd += new EventHandler<SignEndArgs>(this.SignClient_SignEnd);
@@ -320,7 +320,7 @@ namespace WpfDemo
         else
         {
           this.btnLD1000F.IsEnabled = this.btnLD1000.IsEnabled = true;
-          this.signClient = (PdfSignClient) null;
+          this.signClient = null;
           if (errorCode == ErrorCode.LICENSE)
             this.tbStatus.Text += "\nThe trial SDK has expired, please contact SollaNo.";
         }
@@ -329,8 +329,8 @@ namespace WpfDemo
       {
         this.progress.Visibility = Visibility.Hidden;
         this.btnLD1000F.IsEnabled = this.btnLD1000.IsEnabled = true;
-        this.signClient = (PdfSignClient) null;
-        this.tbStatus.Text = "Initial error: " + ex?.ToString();
+        this.signClient = null;
+        this.tbStatus.Text = "Initial error: " + ex.ToString();
       }
     }
 
@@ -341,7 +341,7 @@ namespace WpfDemo
       IntPtr lParam,
       ref bool handled)
     {
-      if ((long) msg == (long) this.closeMsg)
+      if (msg == this.closeMsg)
         this.Close();
       return IntPtr.Zero;
     }

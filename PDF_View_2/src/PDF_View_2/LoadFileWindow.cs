@@ -225,7 +225,7 @@ namespace PDF_View_2
             if (!isAbort)
             {
                 // 將滑鼠移動到AP畫面的[解鎖文件]按鈕
-                double factor = (float)Win32.GetDpiForWindow(myHandle) / 96f;
+                double factor = Win32.GetDpiForWindow(myHandle) / 96f;
                 double moveX = ((Left + 30) * factor);//30
                 double moveY = ((Top + 110) * factor);//110
                 Win32.SetCursorPos((int)moveX, (int)moveY);

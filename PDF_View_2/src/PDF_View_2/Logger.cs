@@ -12,7 +12,7 @@ namespace PDF_View_2
         private const string SUBKEY_PATH = @"SOFTWARE\SollaNo\PdfSdk";
 
         private static readonly object m_sLockFlag = new Object();          //lock 標記
-        private static int _log_level = (int)0;
+        private static int _log_level = 0;
 
         /// <summary>
         /// 寫入系統暫存日誌

@@ -65,9 +65,9 @@ namespace PDF_View_2
             var wndHelper = new WindowInteropHelper(this);
             windowHandle = wndHelper.Handle;
 
-            int exStyle = (int) Win32.GetWindowLong(windowHandle, -20);
+            int exStyle = (int) Win32.GetWindowLong(windowHandle, Win32.GWL_EXSTYLE);
             exStyle |= 0x00000080;
-            Win32.SetWindowLong(windowHandle, -20, (IntPtr) exStyle);
+            Win32.SetWindowLong(windowHandle, Win32.GWL_EXSTYLE, (IntPtr) exStyle);
 
             Screen screen = ScreenHandler.GetScreenByName(_deviceName);
 

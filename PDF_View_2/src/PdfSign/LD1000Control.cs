@@ -900,7 +900,7 @@ namespace PdfSign
             {
                 // These flags are DIGCF_PRESENT and DIGCF_ALLCLASSES, so only present devices are
                 // listed and the class GUID is ignored in favour of the "USB" enumerator.
-                hDevInfo = Win32.SetupDiGetClassDevs(ref classId, classGuid, IntPtr.Zero, 0x00000002 | 0x00000004);
+                hDevInfo = Win32.SetupDiGetClassDevs(ref classId, classGuid, IntPtr.Zero, Win32.DIGCF_PRESENT | Win32.DIGCF_ALLCLASSES);
                 Win32.SP_DEVINFO_DATA devInfo = new();
                 devInfo.cbSize = Marshal.SizeOf(devInfo);
                 for (int i = 0; Win32.SetupDiEnumDeviceInfo(hDevInfo, i, ref devInfo); i++)

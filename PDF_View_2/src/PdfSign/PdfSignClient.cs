@@ -1425,7 +1425,7 @@ namespace PdfSign
             try
             {
                 // 获取系统设备信息列表
-                h = Win32.SetupDiGetClassDevs(ref gGuid, usb, IntPtr.Zero, 0x2 | 4);
+                h = Win32.SetupDiGetClassDevs(ref gGuid, usb, IntPtr.Zero, Win32.DIGCF_PRESENT | Win32.DIGCF_ALLCLASSES);
                 Win32.SP_DEVINFO_DATA _DevInfo = new();
                 _DevInfo.cbSize = Marshal.SizeOf(_DevInfo);
 

@@ -11,7 +11,7 @@ namespace PDF_View_2.LD700
         {
             InitializeComponent();
 
-            imgInstructionIcon.Source = (System.Windows.Media.ImageSource)IconUtilities.GetIcon(MessageBoxImage.Asterisk); 
+            imgInstructionIcon.Source = IconUtilities.GetIcon(MessageBoxImage.Asterisk); 
         }
 
         private void BtnOK_OnClick(object sender, RoutedEventArgs e)
