@@ -22,11 +22,11 @@ namespace PdfSign
         IOException,
         InvalidOperation,
         OtherError,
-        // Sent by the WebSocket server (003) to its clients.
+        // Sent by the WebSocket server (TelraRix_WS_Server) to its clients.
         InvalidParameters,
         InvalidFIle,
         OutFileOpenFail,
-        // Named by the demo (004) for an expired trial SDK; nothing returns it.
+        // Named by the demo (WpfDemo) for an expired trial SDK; nothing returns it.
         LICENSE
     }
 

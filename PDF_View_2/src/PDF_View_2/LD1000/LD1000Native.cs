@@ -5,8 +5,9 @@ using System.Text;
 namespace PDF_View_2.LD1000
 {
     /// <summary>
-    /// Info ids of the pad driver's getDeviceInfo* exports (the DEVINFO_* values of 001's ImportDll);
-    /// GetDeviceAxis serves the two axis ids from the pad's left-top and right-bottom corners.
+    /// Info ids of the pad driver's getDeviceInfo* exports (the DEVINFO_* values of
+    /// PPHttpWebSignMgr's ImportDll); GetDeviceAxis serves the two axis ids from the pad's
+    /// left-top and right-bottom corners.
     /// </summary>
     public enum GetDeviceInfoId
     {
@@ -83,7 +84,7 @@ namespace PDF_View_2.LD1000
         static extern int getDeviceInfoAXIS(int nType, out tagAXIS axis);
 
         /// <summary>
-        /// Connected when the driver answers and its status reads 0, as 001 waits for it.
+        /// Connected when the driver answers and its status reads 0, as PPHttpWebSignMgr waits for it.
         /// </summary>
         public static int GetDeviceStatus(out bool connected)
         {
