@@ -37,7 +37,7 @@ namespace PDF_View_2
 
                 //寫日誌檔的目錄名稱: C:\Users\Administrator\AppData\Local\SollaNo\PdfSdk\PdfSignClientyyyymmdd.log
 
-                string FileName_log = @logPath + outputFileName + date + extension;
+                string FileName_log = logPath + outputFileName + date + extension;
 
                 if (false == System.IO.Directory.Exists(logPath))   //判斷目錄是否存在..否:則新建一目錄
                 {
